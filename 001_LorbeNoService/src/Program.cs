@@ -1,11 +1,150 @@
 using System.Diagnostics.CodeAnalysis;
 using System.IO.Pipes;
+using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
 using LorbeNo.Shared;
 
 namespace LorbeNo.Service;
+
+internal static class Program
+{
+    private const string ServiceName = "LorbeNo";
+    private const uint StopPending = 3;
+    private static readonly object statusLock = new();
+    // Held in fields: the SCM calls them through native pointers for the life of the process.
+    private static readonly Native.ServiceMain serviceMain = RunService;
+    private static readonly Native.ServiceHandler handler = Control;
+    private static readonly CancellationTokenSource stop = new();
+    private static nint statusHandle;
+    // 0x10 is SERVICE_WIN32_OWN_PROCESS.
+    private static Native.ServiceStatus status = new() { ServiceType = 0x10 };
+
+    internal static int Main(string[] args)
+    {
+        Command command;
+        try { command = ServiceManager.Parse(args); }
+        catch (ArgumentException exception)
+        {
+            Console.Error.WriteLine(exception.Message);
+            return 2;
+        }
+        try
+        {
+            switch (command)
+            {
+                case Command.Service:
+                    // Returns once the service has stopped. Run from a console it fails with 1063.
+                    Native.Check(Native.StartServiceCtrlDispatcherW(
+                        [new() { Name = ServiceName, Main = serviceMain }, new()]), "StartServiceCtrlDispatcherW");
+                    return 0;
+                case Command.SelfTest:
+                    return Protocol.SelfTest();
+                case Command.SelfTestToken:
+                    SelfTestToken();
+                    return 0;
+                case Command.SelfTestPipe:
+                    Broker.SelfTestPipeAsync().GetAwaiter().GetResult();
+                    Console.WriteLine("限定権限パイプで命令とイベントを往復できました。");
+                    return 0;
+                default:
+                    return ServiceManager.Execute(command);
+            }
+        }
+        catch (Exception exception)
+        {
+            Console.Error.WriteLine(exception.Message);
+            return 1;
+        }
+    }
+
+    private static void RunService(int count, nint arguments)
+    {
+        statusHandle = Native.RegisterServiceCtrlHandlerExW(ServiceName, handler, 0);
+        if (statusHandle == 0)
+        {
+            Native.LogError("サービス制御ハンドラーを登録できません（" + Marshal.GetLastWin32Error() + "）。");
+            return;
+        }
+        SetState(2);
+        uint exitCode = 0;
+        try
+        {
+            var broker = new Broker(Installation.Validate());
+            broker.RunAsync(stop.Token, () => SetState(4)).GetAwaiter().GetResult();
+        }
+        catch (OperationCanceledException) when (stop.IsCancellationRequested) { }
+        catch (Exception exception)
+        {
+            Native.LogError("サービスを停止しました: " + exception);
+            // ERROR_SERVICE_SPECIFIC_ERROR: the cause is in the event log.
+            exitCode = 1066;
+        }
+        SetState(1, exitCode);
+    }
+
+    private static uint Control(uint control, uint eventType, nint eventData, nint context)
+    {
+        // 4 (interrogate) asks only for the status the SCM already holds.
+        if (control == 4) return 0;
+        // ERROR_CALL_NOT_IMPLEMENTED for everything but stop (1).
+        if (control != 1) return 120;
+        SetState(StopPending);
+        // Cancelled off this thread, so the broker's cleanup never runs on the control dispatcher.
+        _ = stop.CancelAsync();
+        return 0;
+    }
+
+    private static void SetState(uint state, uint exitCode = 0)
+    {
+        lock (statusLock)
+        {
+            status.CurrentState = state;
+            // Stop is accepted only once running, when the broker's pipe exists.
+            status.ControlsAccepted = state == 4 ? 1u : 0u;
+            status.Win32ExitCode = exitCode;
+            status.ServiceSpecificExitCode = exitCode == 1066 ? 1u : 0u;
+            status.CheckPoint = 0;
+            // ServiceManager.Wait gives up after WaitHint without progress; each stop step (worker,
+            // guard: up to 5 s) raises the checkpoint sooner.
+            status.WaitHint = state is 2 or StopPending ? 10000u : 0u;
+            // A failed report leaves the SCM to time out; nothing here could repair it.
+            _ = Native.SetServiceStatus(statusHandle, ref status);
+        }
+    }
+
+    /// <summary>
+    /// Raises the stop checkpoint while a stop is pending; does nothing otherwise (a session ending
+    /// on its own, the self-tests).
+    /// </summary>
+    internal static void ReportStopProgress()
+    {
+        lock (statusLock)
+        {
+            if (status.CurrentState != StopPending) return;
+            status.CheckPoint++;
+            _ = Native.SetServiceStatus(statusHandle, ref status);
+        }
+    }
+
+    private static void SelfTestToken()
+    {
+        // 8 is TOKEN_QUERY.
+        Native.Check(Native.OpenProcessToken(Native.GetCurrentProcess(), 8, out var token), "OpenProcessToken");
+        using (token)
+        {
+            var session = Native.TokenSession(token);
+            var logon = Native.LogonSid(token);
+            if (session != (uint)System.Diagnostics.Process.GetCurrentProcess().SessionId)
+                throw new Exception("トークンのセッションが現在のprocessと一致しません。");
+            // Logon SIDs are S-1-5-5-X-Y.
+            if (!logon.StartsWith("S-1-5-5-", StringComparison.Ordinal))
+                throw new Exception("トークンのログオンSIDが不正です: " + logon);
+            Console.WriteLine($"現在のprocessのトークンからセッション{session}とログオンSID {logon} を取得しました。");
+        }
+    }
+}
 
 internal static class Installation
 {

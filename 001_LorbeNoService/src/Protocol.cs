@@ -7,6 +7,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.Json;
+using LorbeNo.Shared;
 
 namespace LorbeNo.Service;
 

@@ -58,7 +58,7 @@ internal sealed class WorkerProcess:IDisposable
     /// The service's own token is duplicated as a primary token and moved to the target session.
     /// The process runs as this account on that session's interactive desktop.
     /// </summary>
-    internal static (KernelHandle Handle, uint Id) StartHostMode(string executable,string arguments,
+    internal static (KernelHandle Process, uint Id) StartHostMode(string executable,string arguments,
         uint session,KernelHandle? job)
     {
         Native.Check(Native.OpenProcessToken(Native.GetCurrentProcess(),

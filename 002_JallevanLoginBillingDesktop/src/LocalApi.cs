@@ -31,7 +31,7 @@ public sealed record LocalKeyholes(
 
 public sealed record LocalSignIn(string Provider, string Account);
 
-public sealed record LocalOutcome(Add? Add, LocalPaid? Paid, string? Refused)
+public sealed record LocalOutcome(Add? Add, LocalPaid? Paid = null, string? Refused = null)
 {
     /// <summary>
     /// Joined depends only on Add, whatever Paid or Refused hold.

@@ -8,7 +8,7 @@ namespace Jallevan.LoginBilling.Desktop;
 /// <summary>
 /// K is optional and is written to the file only when it is non-null.
 /// </summary>
-public sealed record StoredPass(string Pass, string Kind, string? K)
+public sealed record StoredPass(string Pass, string Kind, string? K = null)
 {
     // Deliberately omit the credentials; diagnostics must never carry them.
     public override string ToString() => $"StoredPass({Kind})";
