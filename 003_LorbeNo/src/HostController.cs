@@ -121,7 +121,7 @@ public sealed class HostController : IAsyncDisposable
     {
         await EnsureWorkerAsync();
         selected = target;
-        await worker!.SendAsync(new { type = "select", hwnd = target.Handle.ToInt64(),
+        await worker!.SendAsync(new { type = "select", window = target.Handle.ToInt64(),
             processId = target.ProcessId });
         if (Connected) await StartCaptureAsync();
     }
@@ -398,7 +398,6 @@ public sealed class HostController : IAsyncDisposable
             {
                 await active.ReadAsync(
                     message => Dispatch(() => active == worker ? OnWorkerAsync(message) : Task.CompletedTask),
-                    _ => { },
                     life.Token);
             }
             catch (Exception exception)
@@ -557,7 +556,7 @@ public sealed class HostController : IAsyncDisposable
                     currentState["videoTimestamp"] = timestamp;
                     await transport.SendAsync(new { type = "send", message = currentState });
                     if (worker != null)
-                        await worker.SendAsync(new { type = "repaint", source });
+                        await worker.SendAsync(new { type = "repaint", videoSsrc = source });
                 }
                 break;
             case "status":

@@ -29,7 +29,7 @@ internal sealed class LoginFlow
         lock (gate) { State = state; Qr = qr; Code = code; Failure = failure; Busy = false; if (qr is null) current = null; }
         Changed?.Invoke();
     }
-    internal Task SignInAsync(string provider, CancellationToken ct)
+    internal Task SignInAsync(string provider, CancellationToken ct = default)
     {
         lock (gate) this.provider = provider;
         Set(LoginState.NotAdmitted);
@@ -114,7 +114,7 @@ internal sealed class LoginFlow
         }
         Changed?.Invoke();
     }
-    internal async Task SignOutAsync(CancellationToken ct)
+    internal async Task SignOutAsync(CancellationToken ct = default)
     {
         // The running admission is cancelled first. The state becomes SignedOut even if platform
         // sign-out throws.

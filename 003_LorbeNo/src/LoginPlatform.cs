@@ -7,7 +7,7 @@ using Jallevan.LoginBilling.Desktop;
 namespace LorbeNo;
 
 // 実サーバーを叩く本物。
-internal sealed class LoginPlatform : ILoginPlatform
+internal sealed class LoginPlatform : ILoginPlatform, IDisposable
 {
 	private readonly KeyholeClient client;
 	private readonly DesktopLocal local;

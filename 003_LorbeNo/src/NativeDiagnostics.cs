@@ -42,7 +42,7 @@ internal static class NativeDiagnostics
         await connection.SendAsync(new
         {
             type = "start",
-            port = 5004,
+            videoPort = 5004,
             audioPort = 5006,
             quality = "smooth",
             encoder = "auto",

@@ -23,6 +23,7 @@ public sealed class TransportProcess : IAsyncDisposable
     internal bool ReadFinished => reading?.IsCompleted != false;
     internal bool CleanupCompleted { get; private set; }
     internal int? ExitCode { get; private set; }
+    internal void AcceptSessionExit() => acceptedExit = true;
 
     public TransportProcess() : this(DefaultStart())
     {

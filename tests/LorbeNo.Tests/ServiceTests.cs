@@ -114,7 +114,7 @@ public class ServiceTests
         try
         {
             Console.SetError(TextWriter.Null);
-            Assert.Equal(2, Program.Main(["--invalid-cleanup-test"]));
+            Assert.Equal(2, LorbeNo.Service.Program.Main(["--invalid-cleanup-test"]));
         }
         finally { Console.SetError(error); }
     }

@@ -1,0 +1,8 @@
+namespace LorbeNo;
+
+internal enum LoginState
+{
+    SignedOut,
+    NotAdmitted,
+    Admitted
+}
