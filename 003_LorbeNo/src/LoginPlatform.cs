@@ -92,6 +92,9 @@ internal sealed class LoginPlatform : ILoginPlatform, IDisposable
 
 	internal Uri NotificationBase => new(endpoints.KeyholeBase + "/notifications/");
 
+	// 通知も同じ設定（転送なし、15秒）で送る。
+	internal Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) => http.SendAsync(request, ct);
+
 	public async Task SignOutAsync(CancellationToken ct)
 	{
 		// The server leave runs first, so if it throws, the local sign-in is kept.

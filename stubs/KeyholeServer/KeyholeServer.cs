@@ -1,5 +1,6 @@
 // Stand-in for the keyhole server (the product's backend, which cannot be had): a loopback HTTP
-// server for the key routes KeyholeClient calls, checking every signed request as the real one must.
+// server for the key routes KeyholeClient calls and the confirmation notifications the tray program
+// posts, checking every signed request as the real one must.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -17,6 +18,7 @@ public sealed class KeyholeServer : IDisposable
     const long WindowMs = 60_000;
     const int MaxBody = 65_536;
     const string KeysPath = "/v1/keys/";
+    const string NotificationsPath = "/v1/notifications/";
     static readonly Regex KeyHeader = new(@"^v1 k=(\S+) t=(\d{1,15}) n=(\S+) s=(\S+)$");
 
     readonly HttpListener listener = new();
@@ -28,6 +30,8 @@ public sealed class KeyholeServer : IDisposable
     readonly Dictionary<string, long> nonces = [];
     // The signed key routes by name; each runs under the gate with the verified key and the body.
     readonly Dictionary<string, Func<string, JsonObject, (int, JsonObject)>> keyRoutes;
+    // Each account's confirmation changes, in the order its phones are told them.
+    readonly Dictionary<string, List<(string EventId, bool Active)>> notified = [];
 
     /// <summary>The base the clients are given, e.g. http://127.0.0.1:5123/v1.</summary>
     public string BaseUrl { get; }
@@ -84,12 +88,13 @@ public sealed class KeyholeServer : IDisposable
         {
             var request = context.Request;
             var path = request.Url!.AbsolutePath;
-            (int, JsonObject) answer;
-            if (request.HttpMethod == "POST" && path.StartsWith(KeysPath, StringComparison.Ordinal)
-                && keyRoutes.TryGetValue(path[KeysPath.Length..], out var route))
-                answer = await ReadBodyAsync(request).ConfigureAwait(false) is { } body ? Signed(request, body, route) : Error(413, "too_large");
-            else
-                answer = Error(404, "not_found");
+            Func<string, JsonObject, (int, JsonObject)>? route = null;
+            var post = request.HttpMethod == "POST";
+            if (post && path.StartsWith(KeysPath, StringComparison.Ordinal)) keyRoutes.TryGetValue(path[KeysPath.Length..], out route);
+            else if (post && path.StartsWith(NotificationsPath, StringComparison.Ordinal))
+                route = (pub, body) => Notify(pub, path[NotificationsPath.Length..], body);
+            var answer = route is null ? Error(404, "not_found")
+                : await ReadBodyAsync(request).ConfigureAwait(false) is { } bytes ? Signed(request, bytes, route) : Error(413, "too_large");
             Respond(context.Response, answer);
         }
         catch (Exception e) when (e is HttpListenerException or IOException or ObjectDisposedException) { }
@@ -141,6 +146,24 @@ public sealed class KeyholeServer : IDisposable
     }
 
     (int, JsonObject) Leave(string pub, JsonObject body) => keys.Remove(pub) ? (200, new()) : NotSignedIn();
+
+    /// <summary>The host names each confirmation by a fresh GUID; a retried post is told once.</summary>
+    (int, JsonObject) Notify(string pub, string eventId, JsonObject body)
+    {
+        if (!keys.TryGetValue(pub, out var own)) return NotSignedIn();
+        if (!Guid.TryParseExact(eventId, "N", out _) || body["active"]?.GetValueKind() is not (JsonValueKind.True or JsonValueKind.False))
+            return Error(400, "bad_request");
+        var changes = notified.TryGetValue(own.Account, out var list) ? list : notified[own.Account] = [];
+        var change = (eventId, body["active"]!.GetValue<bool>());
+        if (!changes.Contains(change)) changes.Add(change);
+        return (200, new());
+    }
+
+    /// <summary>The confirmation changes told to the account that the key is on, oldest first.</summary>
+    public IReadOnlyList<(string EventId, bool Active)> Notifications(string pub)
+    {
+        lock (gate) return keys.TryGetValue(pub, out var own) && notified.TryGetValue(own.Account, out var list) ? [.. list] : [];
+    }
 
     static (int, JsonObject) Entry((string Account, string Entry, string Role) e) => (200, new() { ["entry"] = e.Entry, ["role"] = e.Role });
     static (int, JsonObject) NotSignedIn() => Error(401, "not_signed_in");
