@@ -191,11 +191,11 @@ public sealed class InputGuardian
     private readonly record struct Held(uint Type, ushort VirtualKey, ushort ScanCode, uint Flags, uint Data);
 
     [DllImport("user32", EntryPoint = "OpenInputDesktop", SetLastError = true)]
-    private static extern nint OpenInputDesktop(uint flags, bool inherit, uint access);
+    internal static extern nint OpenInputDesktop(uint flags, bool inherit, uint access);
     [DllImport("user32", EntryPoint = "SetThreadDesktop", SetLastError = true)]
-    private static extern bool SetThreadDesktop(nint desktop);
+    internal static extern bool SetThreadDesktop(nint desktop);
     [DllImport("user32", EntryPoint = "SendInput", SetLastError = true)]
-    private static extern uint SendInput(uint count, Input[] inputs, int size);
+    internal static extern uint SendInput(uint count, Input[] inputs, int size);
 
     [StructLayout(LayoutKind.Sequential)]
     internal struct Input

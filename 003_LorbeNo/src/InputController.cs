@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using LorbeNo.Shared;
+using static LorbeNo.Shared.InputGuardian;
 
 namespace LorbeNo;
 
@@ -22,8 +23,6 @@ internal sealed class InputController(Stream? guard)
     private readonly WheelAccumulator wheel = new();
     private WindowTarget? current;
 
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern uint SendInput(uint count, Input[] inputs, int size);
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool GetCursorPos(out Point point);
     [DllImport("user32.dll")]
@@ -269,37 +268,4 @@ internal sealed class InputController(Stream? guard)
 
     private static Input Mouse(uint flags, uint data) =>
         new() { Type = 0, Data = new InputData { Mouse = new MouseInput { Flags = flags, Data = data } } };
-
-    // INPUT (40 bytes on x64): the type, then the union of MOUSEINPUT and KEYBDINPUT.
-    [StructLayout(LayoutKind.Sequential)]
-    internal struct Input
-    {
-        public uint Type;
-        public InputData Data;
-    }
-    [StructLayout(LayoutKind.Explicit)]
-    internal struct InputData
-    {
-        [FieldOffset(0)] public MouseInput Mouse;
-        [FieldOffset(0)] public KeyboardInput Keyboard;
-    }
-    [StructLayout(LayoutKind.Sequential)]
-    internal struct MouseInput
-    {
-        public int X;
-        public int Y;
-        public uint Data;
-        public uint Flags;
-        public uint Time;
-        public nint ExtraInfo;
-    }
-    [StructLayout(LayoutKind.Sequential)]
-    internal struct KeyboardInput
-    {
-        public ushort VirtualKey;
-        public ushort ScanCode;
-        public uint Flags;
-        public uint Time;
-        public nint ExtraInfo;
-    }
 }

@@ -52,7 +52,7 @@ internal enum SignalTraceValue
     RTCP_READ_FAILED
 }
 
-internal static partial class SignalDiagnostics
+internal static class SignalDiagnostics
 {
     /// <summary>
     /// Maps a protocol state, code or reason to its fixed value. Anything else, including the

@@ -1,4 +1,5 @@
 using LorbeNo;
+using LorbeNo.Shared;
 using Xunit;
 
 namespace LorbeNo.Tests;
@@ -6,7 +7,7 @@ namespace LorbeNo.Tests;
 // Text input without Windows: InputController.Inject stands in for SendInput.
 public sealed class InputTextTests : IDisposable
 {
-    private readonly Func<InputController.Input[], uint> original = InputController.Inject;
+    private readonly Func<InputGuardian.Input[], uint> original = InputController.Inject;
     private readonly List<int> calls = [];
 
     public void Dispose() => InputController.Inject = original;

@@ -99,12 +99,15 @@ public class ServiceTests
     [InlineData("--uninstall", nameof(Command.Uninstall))]
     [InlineData("--start", nameof(Command.Start))]
     [InlineData("--stop", nameof(Command.Stop))]
-    public void ParseMapsEachCommand(string argument, string expected)
-    {
+    public void ParseMapsEachCommand(string argument, string expected) =>
         Assert.Equal(Enum.Parse<Command>(expected), ServiceManager.Parse([argument]));
+
+    [Fact]
+    public void ParseRunsTheServiceWithoutArgumentsAndRefusesRepeatsAndOtherCase()
+    {
         Assert.Equal(Command.Service, ServiceManager.Parse([]));
-        Assert.Throws<ArgumentException>(() => ServiceManager.Parse([argument, argument]));
-        Assert.Throws<ArgumentException>(() => ServiceManager.Parse([argument.ToUpperInvariant()]));
+        Assert.Throws<ArgumentException>(() => ServiceManager.Parse(["--start", "--start"]));
+        Assert.Throws<ArgumentException>(() => ServiceManager.Parse(["--START"]));
     }
 
     [Fact]

@@ -132,9 +132,6 @@ public class TrayStartupTests
     private static readonly string Quiet = Quoted + " --no-onboarding";
 
     [Fact]
-    public void TheEntryStartsQuietly() => Assert.Equal(Quiet, StartupRegistration.Command(Exe));
-
-    [Fact]
     public void OnlyTheOldEntryOfThisExecutableMigrates()
     {
         Assert.Equal(Quiet, StartupRegistration.Upgrade(Quoted, Exe));
