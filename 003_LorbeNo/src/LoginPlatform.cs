@@ -48,6 +48,9 @@ internal sealed class LoginPlatform : ILoginPlatform, IDisposable
 		};
 	}
 
+	// The tests set the local request's hooks (addresses, lifetime) through this.
+	internal DesktopLocal Local => local;
+
 	public string? SignedInProvider => local.SignedInProvider;
 
 	public bool HasKey => keys.Pub != null;
