@@ -1,8 +1,9 @@
 // Stand-in for the keyhole server (the product's backend, which cannot be had): a loopback HTTP
-// server for the key routes KeyholeClient calls and the confirmation notifications the tray program
-// posts, checking every signed request as the real one must.
+// server for the key routes KeyholeClient calls, the signal socket the transport registers on and the
+// confirmation notifications the tray program posts, checking every signed request as the real one must.
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -19,6 +20,7 @@ public sealed class KeyholeServer : IDisposable
     const int MaxBody = 65_536;
     const string KeysPath = "/v1/keys/";
     const string NotificationsPath = "/v1/notifications/";
+    const string SignalPath = "/v1/signal";
     static readonly Regex KeyHeader = new(@"^v1 k=(\S+) t=(\d{1,15}) n=(\S+) s=(\S+)$");
 
     readonly HttpListener listener = new();
@@ -32,6 +34,8 @@ public sealed class KeyholeServer : IDisposable
     readonly Dictionary<string, Func<string, JsonObject, (int, JsonObject)>> keyRoutes;
     // Each account's confirmation changes, in the order its phones are told them.
     readonly Dictionary<string, List<(string EventId, bool Active)>> notified = [];
+    // The open signal sockets: a host is registered while its socket stays open.
+    readonly HashSet<WebSocket> registered = [];
 
     /// <summary>The base the clients are given, e.g. http://127.0.0.1:5123/v1.</summary>
     public string BaseUrl { get; }
@@ -69,7 +73,11 @@ public sealed class KeyholeServer : IDisposable
         }
     }
 
-    public void Dispose() => listener.Close();
+    public void Dispose()
+    {
+        listener.Close();
+        lock (gate) foreach (var socket in registered.ToList()) socket.Abort();
+    }
 
     async Task ServeAsync()
     {
@@ -93,11 +101,27 @@ public sealed class KeyholeServer : IDisposable
             if (post && path.StartsWith(KeysPath, StringComparison.Ordinal)) keyRoutes.TryGetValue(path[KeysPath.Length..], out route);
             else if (post && path.StartsWith(NotificationsPath, StringComparison.Ordinal))
                 route = (pub, body) => Notify(pub, path[NotificationsPath.Length..], body);
+            else if (request.HttpMethod == "GET" && path == SignalPath && request.IsWebSocketRequest)
+                route = (pub, body) => keys.ContainsKey(pub) ? (101, body) : NotSignedIn();
             var answer = route is null ? Error(404, "not_found")
                 : await ReadBodyAsync(request).ConfigureAwait(false) is { } bytes ? Signed(request, bytes, route) : Error(413, "too_large");
-            Respond(context.Response, answer);
+            if (answer.Item1 == 101) await HoldAsync(context).ConfigureAwait(false);
+            else Respond(context.Response, answer);
         }
-        catch (Exception e) when (e is HttpListenerException or IOException or ObjectDisposedException) { }
+        catch (Exception e) when (e is HttpListenerException or IOException or ObjectDisposedException or WebSocketException or OperationCanceledException) { }
+    }
+
+    /// <summary>Holds the host's registration until either side closes; nothing it sends is needed.</summary>
+    async Task HoldAsync(HttpListenerContext context)
+    {
+        var socket = (await context.AcceptWebSocketAsync(null).ConfigureAwait(false)).WebSocket;
+        lock (gate) registered.Add(socket);
+        try { while ((await socket.ReceiveAsync(new byte[4096], CancellationToken.None).ConfigureAwait(false)).MessageType != WebSocketMessageType.Close) { } }
+        finally
+        {
+            lock (gate) registered.Remove(socket);
+            socket.Dispose();
+        }
     }
 
     /// <summary>Verifies the Login-Billing-Key header over this very request, then runs the route.</summary>
@@ -114,7 +138,8 @@ public sealed class KeyholeServer : IDisposable
             return Error(401, "bad_key");
         if (Math.Abs(now - t) > WindowMs) return (401, new() { ["error"] = "time_off", ["now"] = now });
         JsonObject? json;
-        try { json = JsonNode.Parse(body) as JsonObject; }
+        // A GET, the signal route's upgrade, signs an empty body.
+        try { json = request.HttpMethod == "GET" && body.Length == 0 ? [] : JsonNode.Parse(body) as JsonObject; }
         catch (JsonException) { json = null; }
         lock (gate)
         {

@@ -18,7 +18,6 @@ namespace LorbeNo.Tests;
 public sealed class HostTests
 {
     private static readonly TimeSpan Patience = TimeSpan.FromSeconds(15);
-    private static readonly AppSettings Settings = new("ws://127.0.0.1:9/v1/signal", "stun:a, stun:b", "intel", "fine");
     private readonly UiLoop ui = new();
     private readonly TestWorker worker = new();
     private readonly Channel<(SignalTraceKind Kind, SignalTraceValue Value)> traced = Channel.CreateUnbounded<(SignalTraceKind, SignalTraceValue)>();
@@ -51,6 +50,17 @@ public sealed class HostTests
         StandardErrorEncoding = Encoding.UTF8
     });
 
+    /// <summary>The settings that point the host at the keyhole stand-in's signal route.</summary>
+    private static AppSettings Settings(KeyholeServer server) => new($"ws://127.0.0.1:{new Uri(server.BaseUrl).Port}/v1/signal", "stun:a, stun:b", "intel", "fine");
+
+    /// <summary>A device key that signs for that server, on an account there unless told not.</summary>
+    private static async Task<LoginPlatform> Signing(KeyholeServer server, bool enrolled = true)
+    {
+        var (platform, pub) = await Platform(new Uri(server.BaseUrl).Port);
+        if (enrolled) server.Enroll(pub!);
+        return platform;
+    }
+
     private async Task Traced(SignalTraceKind kind, SignalTraceValue value)
     {
         using var timeout = new CancellationTokenSource(Patience);
@@ -62,11 +72,13 @@ public sealed class HostTests
     {
         var file = Path.GetTempFileName();
         var writer = new SignalTraceWriter(file);
+        using var keyhole = new KeyholeServer("lorbeno");
+        using var platform = await Signing(keyhole);
         var host = Host(writer.Write);
         var retries = new List<(string Reason, TimeSpan Delay)>();
         var starts = 0;
         // The second start finds no device key, as after a sign-out elsewhere.
-        var accepting = ui.Run(() => host.AcceptAsync(Settings, () => ++starts == 2 ? null : "v1 k=x", CancellationToken.None,
+        var accepting = ui.Run(() => host.AcceptAsync(Settings(keyhole), () => ++starts == 2 ? null : platform.SignalHeader(), CancellationToken.None,
             (reason, delay) => retries.Add((reason, delay))));
         await Traced(SignalTraceKind.transport_status, SignalTraceValue.registered);
 
@@ -91,7 +103,7 @@ public sealed class HostTests
 
         // A new acceptance registers again; cancelling it stops the transport and the capture.
         using var shutdown = new CancellationTokenSource();
-        accepting = ui.Run(() => host.AcceptAsync(Settings, () => "v1 k=x", shutdown.Token, (_, _) => { }));
+        accepting = ui.Run(() => host.AcceptAsync(Settings(keyhole), platform.SignalHeader, shutdown.Token, (_, _) => { }));
         await Traced(SignalTraceKind.transport_status, SignalTraceValue.registered);
         shutdown.Cancel();
         await accepting;
@@ -119,12 +131,36 @@ public sealed class HostTests
     public async Task AStopTheWorkerNeverConfirmsBlocksEveryLaterStart()
     {
         worker.ConfirmsStop = false;
+        using var keyhole = new KeyholeServer("lorbeno");
+        using var platform = await Signing(keyhole);
         var host = Host();
-        await ui.Run(() => host.StartAsync(Settings, () => "v1 k=x"));
+        await ui.Run(() => host.StartAsync(Settings(keyhole), platform.SignalHeader));
         await Traced(SignalTraceKind.transport_status, SignalTraceValue.registered);
         await Assert.ThrowsAsync<TimeoutException>(() => ui.Run(host.StopAsync));
-        var refused = await Assert.ThrowsAsync<RemoteFault>(() => ui.Run(() => host.StartAsync(Settings, () => "v1 k=x")));
+        var refused = await Assert.ThrowsAsync<RemoteFault>(() => ui.Run(() => host.StartAsync(Settings(keyhole), platform.SignalHeader)));
         Assert.Equal("HOST_CLEANUP_FAILED", refused.Code);
+    }
+
+    [Fact]
+    public async Task AClockTheServerRefusesIsSetFromItsAnswerAndAKeyOnNoAccountEndsAcceptance()
+    {
+        using var keyhole = new KeyholeServer("lorbeno");
+        using var platform = await Signing(keyhole, enrolled: false);
+        // Two minutes ahead of the server: it answers time_off with its own clock.
+        platform.UseServerTime(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 120_000);
+        var host = Host();
+        var clocks = new List<long>();
+        var refusals = 0;
+        host.ServerClock += now => { clocks.Add(now); platform.UseServerTime(now); };
+        host.NotSignedIn += () => refusals++;
+        var retries = new List<string>();
+        await ui.Run(() => host.AcceptAsync(Settings(keyhole), platform.SignalHeader, CancellationToken.None,
+            (reason, _) => retries.Add(reason), (_, _) => Task.CompletedTask));
+        Assert.Equal(["TIME_OFF"], retries);
+        Assert.InRange(Assert.Single(clocks) - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), -Patience.TotalMilliseconds, 0);
+        Assert.Equal(1, refusals);
+        Assert.Equal(new SessionOutcome(false, false, "NOT_SIGNED_IN"), host.LastEnd);
+        await ui.Run(() => host.DisposeAsync().AsTask());
     }
 
     private static readonly NotificationOptions Quick = new(TimeSpan.FromMilliseconds(50), TimeSpan.FromMilliseconds(200), TimeSpan.FromSeconds(5));
