@@ -10,7 +10,7 @@ internal static class Program
     private const string InstanceName = @"Local\LorbeNo.Tray";
 
     [STAThread]
-    private static int Main(string[] args)
+    internal static int Main(string[] args)
     {
         try
         {
@@ -31,6 +31,10 @@ internal static class Program
                     return 0;
                 case ["--preview-pairing", .. var kind] when kind is [] or ["expired"]:
                     return Preview(kind is ["expired"]);
+                // A mode's flag in any other form is a wrong argument, not a tray start that saves settings.
+                case [..] when args.Any(arg => arg is "--worker" or "--guard" or "--input-guard" or "--parent"
+                    or "--self-test" or "--probe-service" or "--preview-pairing"):
+                    throw new ArgumentException("引数が不正です。");
             }
             if (args.Contains("--signal-diagnostics")) return Diagnose(args);
             return Tray(CommandLine.Parse(args));
@@ -51,8 +55,7 @@ internal static class Program
         {
             // The same overlay as the diagnostics start; the tray also runs before this PC is admitted.
             var settings = DiagnosticStartup.Prepare(options, AppSettings.Load, () => true).Settings;
-            settings.Save();
-            return Run(settings, options, null);
+            return Run(settings, options, null, settings.Save);
         }
         catch (Exception error)
         {
@@ -76,13 +79,15 @@ internal static class Program
     }
 
     private static int Run(AppSettings settings, CommandLine options,
-        Action<SignalTraceKind, long, int, SignalTraceValue, int?, double?>? trace)
+        Action<SignalTraceKind, long, int, SignalTraceValue, int?, double?>? trace, Action? built = null)
     {
         Start();
         // The host and the flow post their events here, so the tray's state is touched by this
         // thread only.
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         using var tray = new TrayApplication(settings, options, trace);
+        // Kept only once they built a tray, so a server it refused is not saved.
+        built?.Invoke();
         Application.Run(tray);
         return (int)DiagnosticExit.success;
     }

@@ -45,7 +45,8 @@ internal sealed partial class TrayApplication : ApplicationContext
             fault => ui.Post(_ => { if (fault is not null) ShowFailure(fault.Message); }, null));
         host.ServerClock += platform.UseServerTime;
         host.NotSignedIn += OnNotSignedIn;
-        host.ConfirmationChanged += notifier.Post;
+        // Before admission a send fails for want of a key and would stop notifications for the run.
+        host.ConfirmationChanged += change => { if (admitted) notifier.Post(change); };
         host.Status += ShowStatus;
         host.Failure += ShowFailure;
         // The flow changes state from its background admission.
@@ -58,8 +59,14 @@ internal sealed partial class TrayApplication : ApplicationContext
         icon.DoubleClick += (_, _) => ShowPairing();
         icon.Visible = true;
         if (!options.NoOnboarding) ShowPairing();
-        if (options.TargetTitle is { } title) Select(title);
-        Accept();
+        Begin();
+
+        // Acceptance starts after the selection, so the two do not both connect the worker.
+        async void Begin()
+        {
+            if (options.TargetTitle is { } title) await Select(title);
+            Accept();
+        }
     }
 
     private void OnFlowChanged()
@@ -82,29 +89,39 @@ internal sealed partial class TrayApplication : ApplicationContext
         if (!admitted || exit.IsCancellationRequested) { acceptance?.Cancel(); return; }
         if (!accepting.IsCompleted) return;
         acceptance = CancellationTokenSource.CreateLinkedTokenSource(exit.Token);
-        accepting = RunAcceptanceAsync(acceptance.Token);
+        accepting = RunAcceptanceAsync(acceptance);
     }
 
-    private async Task RunAcceptanceAsync(CancellationToken token)
+    private async Task RunAcceptanceAsync(CancellationTokenSource source)
     {
         try
         {
-            await host.AcceptAsync(settings, platform.SignalHeader, token, (_, delay) => ShowStatus(
+            await host.AcceptAsync(settings, platform.SignalHeader, source.Token, (_, delay) => ShowStatus(
                 string.Format(CultureInfo.CurrentCulture, L10n.Text("{0}秒後に受付を再開します。"), delay.TotalSeconds)));
         }
         // Without a device key the start is refused before the transport reports it.
         catch (RemoteFault fault) when (fault.Code == "NOT_SIGNED_IN") { OnNotSignedIn(); }
         catch (Exception error) { ShowFailure(error.Message); }
+        finally
+        {
+            // Only the current source is ever cancelled, so an ended one is forgotten before it is freed.
+            if (acceptance == source) acceptance = null;
+            source.Dispose();
+        }
     }
 
     /// <summary>A new quality or encoder takes effect from a fresh acceptance.</summary>
     private async void Change(AppSettings changed)
     {
-        settings = changed;
-        settings.Save();
-        acceptance?.Cancel();
-        await accepting;
-        Accept();
+        try
+        {
+            settings = changed;
+            settings.Save();
+            acceptance?.Cancel();
+            await accepting;
+            Accept();
+        }
+        catch (Exception error) { ShowFailure(error.Message); }
     }
 
     private async Task SignOutAsync()
@@ -122,7 +139,7 @@ internal sealed partial class TrayApplication : ApplicationContext
         pairing.Show();
     }
 
-    private async void Select(string title)
+    private async Task Select(string title)
     {
         try
         {
@@ -166,7 +183,11 @@ internal sealed partial class TrayApplication : ApplicationContext
             Item(L10n.Text("接続の画面を開く"), ShowPairing),
             quality,
             encoder,
-            Item(L10n.Text("Windowsの起動時に開始"), () => StartsWithWindows = !StartsWithWindows, () => StartsWithWindows),
+            Item(L10n.Text("Windowsの起動時に開始"), () =>
+            {
+                try { StartsWithWindows = !StartsWithWindows; }
+                catch (Exception error) { ShowFailure(error.Message); }
+            }, () => StartsWithWindows),
             new ToolStripSeparator(),
             Item(L10n.Text("終了"), Exit)
         ]);
@@ -212,6 +233,8 @@ internal sealed partial class TrayApplication : ApplicationContext
 
     private async void Exit()
     {
+        // The menu stays live while this awaits; a second click has nothing left to do.
+        if (exit.IsCancellationRequested) return;
         exit.Cancel();
         Accept();
         await accepting;

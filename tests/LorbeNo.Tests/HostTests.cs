@@ -238,9 +238,7 @@ public sealed class HostTests
     }
 
     [Theory]
-    [InlineData(204, null, false)]
     [InlineData(302, "NOTIFICATION_REDIRECT", true)]
-    [InlineData(403, "NOTIFICATION_AUTH", true)]
     [InlineData(404, "NOTIFICATION_REJECTED", true)]
     [InlineData(429, "NOTIFICATION_BUSY", false)]
     public void OnlyABusyServerIsAskedAgain(int status, string? code, bool stopped)

@@ -162,6 +162,11 @@ public class TrayStartupTests
             CommandLine.Parse(["--signal-diagnostics", "a", "--signal-diagnostics", "b"]));
     }
 
+    // A mode flag in no mode's form exits 2 rather than starting the tray, which saves settings.
+    [Fact]
+    public void AModeFlagOutsideItsModesFormIsAWrongArgument() =>
+        Assert.Equal(2, Program.Main(["--preview-pairing", "live"]));
+
     [Theory]
     [InlineData(true, "--signal-diagnostics", "trace.json")]
     [InlineData(true, "--no-onboarding", "--signal-diagnostics", "trace.json")]
