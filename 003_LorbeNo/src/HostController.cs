@@ -108,6 +108,7 @@ public sealed class HostController : IAsyncDisposable
 
     public bool Connected { get; private set; }
     public bool Listening => transport != null;
+    internal WindowTarget? Selected => selected;
 
     /// <summary>
     /// Every handler runs on the captured context, so state is mutated from one thread. A thrown

@@ -10,8 +10,6 @@ internal sealed partial class TrayApplication : ApplicationContext
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string OwnKey = @"Software\LorbeNo";
     private const string StartupName = "OL RemoteWindow";
-    private static readonly (string Id, string Label)[] Encoders =
-        [("auto", "自動"), ("nvidia", "NVIDIA"), ("intel", "Intel"), ("amd", "AMD")];
 
     private readonly SynchronizationContext ui;
     private readonly LoginConfig config;
@@ -64,7 +62,7 @@ internal sealed partial class TrayApplication : ApplicationContext
         // Acceptance starts after the selection, so the two do not both connect the worker.
         async void Begin()
         {
-            if (options.TargetTitle is { } title) await Select(title);
+            if (options.TargetTitle is { } title) await Select(WindowTarget.Native.Target(FindWindowW(null, title)));
             Accept();
         }
     }
@@ -110,7 +108,7 @@ internal sealed partial class TrayApplication : ApplicationContext
         }
     }
 
-    /// <summary>A new quality or encoder takes effect from a fresh acceptance.</summary>
+    /// <summary>A new quality takes effect from a fresh acceptance.</summary>
     private async void Change(AppSettings changed)
     {
         try
@@ -139,13 +137,12 @@ internal sealed partial class TrayApplication : ApplicationContext
         pairing.Show();
     }
 
-    private async Task Select(string title)
+    /// <summary>The one path of --target and the menu's window choice.</summary>
+    private async Task Select(WindowTarget? target)
     {
         try
         {
-            var target = WindowTarget.Native.Target(FindWindowW(null, title))
-                ?? throw new RemoteFault("WINDOW_NOT_FOUND", "指定したウィンドウが見つかりません。");
-            await host.SelectAsync(target);
+            await host.SelectAsync(target ?? throw new RemoteFault("WINDOW_NOT_FOUND", "指定したウィンドウが見つかりません。"));
         }
         catch (Exception error) { ShowFailure(error.Message); }
     }
@@ -175,14 +172,28 @@ internal sealed partial class TrayApplication : ApplicationContext
         foreach (var profile in EncoderProfile.All)
             quality.DropDownItems.Add(Item(L10n.Text(profile.Label),
                 () => Change(settings with { Quality = profile.Id }), () => settings.Quality == profile.Id));
-        var encoder = new ToolStripMenuItem(L10n.Text("圧縮方式"));
-        foreach (var (id, label) in Encoders)
-            encoder.DropDownItems.Add(Item(L10n.Text(label),
-                () => Change(settings with { Encoder = id }), () => settings.Encoder == id));
+        // Filled as it opens, so it lists the windows open now on the tray's own desktop; the empty
+        // item only makes it a submenu until then.
+        var window = new ToolStripMenuItem(L10n.Text("共有するウィンドウ"));
+        window.DropDownItems.Add(new ToolStripMenuItem());
+        window.DropDownOpening += (_, _) =>
+        {
+            window.DropDownItems.Clear();
+            try
+            {
+                using var desktop = new DesktopContext();
+                foreach (var target in desktop.Selectable())
+                    window.DropDownItems.Add(new ToolStripMenuItem(target.Title, null, (_, _) => _ = Select(target))
+                    {
+                        Checked = host.Selected is { } current && (current.Handle, current.ProcessId) == (target.Handle, target.ProcessId)
+                    });
+            }
+            catch (Exception error) { ShowFailure(error.Message); }
+        };
         menu.Items.AddRange([
             Item(L10n.Text("接続の画面を開く"), ShowPairing),
+            window,
             quality,
-            encoder,
             Item(L10n.Text("Windowsの起動時に開始"), () =>
             {
                 try { StartsWithWindows = !StartsWithWindows; }

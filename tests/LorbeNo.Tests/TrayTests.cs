@@ -324,7 +324,9 @@ public class TrayLocalizationTests
         string[] Keys(string culture) => resources.GetResourceSet(CultureInfo.GetCultureInfo(culture), true, false)!
             .Cast<System.Collections.DictionaryEntry>().Select(entry => (string)entry.Key).Order().ToArray();
         var english = Keys("en");
-        Assert.Contains("コピーしました", english);
+        // The form's text, the tray menu's window choice, and the host's own text for NOT_SIGNED_IN.
+        foreach (var text in new[] { "コピーしました", "共有するウィンドウ", "この端末は登録から外れています。QRコードで接続し直してください。" })
+            Assert.Contains(text, english);
         foreach (var culture in new[] { "ko", "zh-Hans", "zh-Hant" }) Assert.Equal(english, Keys(culture));
     }
 }
