@@ -130,8 +130,6 @@ internal sealed class CaptureWorker
             case "start":
                 var quality = EncoderProfile.Find(JsonFields.RequiredString(message, "quality"));
                 var encoding = JsonFields.RequiredString(message, "encoder");
-                // A named encoder is checked now rather than at the first capture.
-                if (encoding != "auto") EncoderArguments.Hardware(encoding);
                 Stop();
                 capture = new(JsonFields.RequiredInt(message, "videoPort"), JsonFields.RequiredInt(message, "audioPort"), quality, encoding);
                 listWindows = true;

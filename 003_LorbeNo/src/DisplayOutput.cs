@@ -15,7 +15,36 @@ internal sealed record DisplayOutput(int Adapter, int Output, Rectangle Bounds)
     private static extern int CreateDXGIFactory1(ref Guid riid, [MarshalAs(UnmanagedType.Interface)] out IDXGIFactory1 factory);
 
     // 領域全体を映す出力を探す。ddagrabは一つの出力の中しか切り出せない。
-    internal static DisplayOutput For(Rectangle bounds)
+    internal static DisplayOutput For(Rectangle bounds) => Adapters((adapterIndex, adapter) =>
+    {
+        for (var outputIndex = 0; ; outputIndex++)
+        {
+            var result = adapter.EnumOutputs((uint)outputIndex, out var output);
+            if (result == NotFound) return null;
+            Check(result);
+            try
+            {
+                Check(output.GetDesc(out var description));
+                var area = Rectangle.FromLTRB(description.Left, description.Top, description.Right, description.Bottom);
+                if (description.AttachedToDesktop && area.Contains(bounds))
+                    return new DisplayOutput(adapterIndex, outputIndex, area);
+            }
+            finally { Marshal.ReleaseComObject(output); }
+        }
+    }) ?? throw new RemoteFault("DISPLAY_NOT_FOUND", "確認画面を表示している画面を特定できませんでした。");
+
+    /// <summary>
+    /// The encoder of the first adapter with a known PCI vendor, in DXGI order (the one showing the
+    /// primary output comes first); software adapters are passed over.
+    /// </summary>
+    internal static string Vendor() => Adapters((_, adapter) =>
+    {
+        Check(adapter.GetDesc(out var description));
+        return description.VendorId switch { 0x10DE => "nvidia", 0x1002 or 0x1022 => "amd", 0x8086 => "intel", _ => null };
+    }) ?? throw new RemoteFault("UNSUPPORTED_ENCODER", "対応しているGPUが見つかりません。");
+
+    // The one walk of the adapters, in DXGI order, up to the first that visit finds something on.
+    private static T? Adapters<T>(Func<int, IDXGIAdapter1, T?> visit) where T : class
     {
         var iid = typeof(IDXGIFactory1).GUID;
         Check(CreateDXGIFactory1(ref iid, out var factory));
@@ -24,58 +53,16 @@ internal sealed record DisplayOutput(int Adapter, int Output, Rectangle Bounds)
             for (var adapterIndex = 0; ; adapterIndex++)
             {
                 var result = factory.EnumAdapters1((uint)adapterIndex, out var adapter);
-                if (result == NotFound) break;
+                if (result == NotFound) return null;
                 Check(result);
                 try
                 {
-                    for (var outputIndex = 0; ; outputIndex++)
-                    {
-                        result = adapter.EnumOutputs((uint)outputIndex, out var output);
-                        if (result == NotFound) break;
-                        Check(result);
-                        try
-                        {
-                            Check(output.GetDesc(out var description));
-                            var area = Rectangle.FromLTRB(description.Left, description.Top, description.Right, description.Bottom);
-                            if (description.AttachedToDesktop && area.Contains(bounds))
-                                return new DisplayOutput(adapterIndex, outputIndex, area);
-                        }
-                        finally { Marshal.ReleaseComObject(output); }
-                    }
+                    if (visit(adapterIndex, adapter) is { } found) return found;
                 }
                 finally { Marshal.ReleaseComObject(adapter); }
             }
         }
         finally { Marshal.ReleaseComObject(factory); }
-        throw new RemoteFault("DISPLAY_NOT_FOUND", "確認画面を表示している画面を特定できませんでした。");
-    }
-
-    /// <summary>
-    /// The encoder of the first adapter with a known PCI vendor, in DXGI order (the one showing the
-    /// primary output comes first); software adapters are passed over.
-    /// </summary>
-    internal static string Vendor()
-    {
-        var iid = typeof(IDXGIFactory1).GUID;
-        Check(CreateDXGIFactory1(ref iid, out var factory));
-        try
-        {
-            for (var adapterIndex = 0u; ; adapterIndex++)
-            {
-                var result = factory.EnumAdapters1(adapterIndex, out var adapter);
-                if (result == NotFound) break;
-                Check(result);
-                try
-                {
-                    Check(adapter.GetDesc(out var description));
-                    if (description.VendorId switch { 0x10DE => "nvidia", 0x1002 or 0x1022 => "amd", 0x8086 => "intel", _ => null } is { } vendor)
-                        return vendor;
-                }
-                finally { Marshal.ReleaseComObject(adapter); }
-            }
-        }
-        finally { Marshal.ReleaseComObject(factory); }
-        throw new RemoteFault("UNSUPPORTED_ENCODER", "対応しているGPUが見つかりません。");
     }
 
     private static void Check(int result)

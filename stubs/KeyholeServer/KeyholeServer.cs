@@ -32,7 +32,7 @@ public sealed class KeyholeServer : IDisposable
     readonly Dictionary<string, long> nonces = [];
     // The signed key routes by name; each runs under the gate with the verified key and the body.
     readonly Dictionary<string, Func<string, JsonObject, (int, JsonObject)>> keyRoutes;
-    // Each account's confirmation changes, in the order its phones are told them.
+    // Each account's confirmation changes, every verified post in the order it came, repeats too.
     readonly Dictionary<string, List<(string EventId, bool Active)>> notified = [];
     // The open signal sockets: a host is registered while its socket stays open.
     readonly HashSet<WebSocket> registered = [];
@@ -172,19 +172,18 @@ public sealed class KeyholeServer : IDisposable
 
     (int, JsonObject) Leave(string pub, JsonObject body) => keys.Remove(pub) ? (200, new()) : NotSignedIn();
 
-    /// <summary>The host names each confirmation by a fresh GUID; a retried post is told once.</summary>
+    /// <summary>The host names each confirmation by a fresh GUID.</summary>
     (int, JsonObject) Notify(string pub, string eventId, JsonObject body)
     {
         if (!keys.TryGetValue(pub, out var own)) return NotSignedIn();
         if (!Guid.TryParseExact(eventId, "N", out _) || body["active"]?.GetValueKind() is not (JsonValueKind.True or JsonValueKind.False))
             return Error(400, "bad_request");
         var changes = notified.TryGetValue(own.Account, out var list) ? list : notified[own.Account] = [];
-        var change = (eventId, body["active"]!.GetValue<bool>());
-        if (!changes.Contains(change)) changes.Add(change);
+        changes.Add((eventId, body["active"]!.GetValue<bool>()));
         return (200, new());
     }
 
-    /// <summary>The confirmation changes told to the account that the key is on, oldest first.</summary>
+    /// <summary>The confirmation changes posted to the account that the key is on, oldest first.</summary>
     public IReadOnlyList<(string EventId, bool Active)> Notifications(string pub)
     {
         lock (gate) return keys.TryGetValue(pub, out var own) && notified.TryGetValue(own.Account, out var list) ? [.. list] : [];

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -9,6 +8,7 @@ using System.Threading.Channels;
 using Jallevan.LoginBilling.Desktop;
 using Stubs;
 using Xunit;
+using static LorbeNo.Tests.TestKit;
 
 namespace LorbeNo.Tests;
 
@@ -17,7 +17,6 @@ namespace LorbeNo.Tests;
 // stand-in. Nothing here names a WinForms type.
 public sealed class HostTests
 {
-    private static readonly TimeSpan Patience = TimeSpan.FromSeconds(15);
     private readonly UiLoop ui = new();
     private readonly TestWorker worker = new();
     private readonly Channel<(SignalTraceKind Kind, SignalTraceValue Value)> traced = Channel.CreateUnbounded<(SignalTraceKind, SignalTraceValue)>();
@@ -173,16 +172,6 @@ public sealed class HostTests
             store: new MemoryPassStore(), keyStore: store), pub);
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        var waited = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(waited.Elapsed < Patience, "timed out");
-            await Task.Delay(20);
-        }
-    }
-
     [Fact]
     public async Task NotificationsAreRetriedUntilTheServerAnswersAndArriveOnceInOrder()
     {
@@ -285,12 +274,7 @@ public sealed class HostTests
 
         public JsonConnection Connect()
         {
-            var name = "LorbeNo.HostTest." + Guid.NewGuid().ToString("N");
-            var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            var client = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
-            var accepted = server.WaitForConnectionAsync();
-            client.Connect(5000);
-            accepted.Wait(5000);
+            var (server, client) = Pipes();
             var service = new JsonConnection(server);
             _ = service.ReadAsync(message =>
             {

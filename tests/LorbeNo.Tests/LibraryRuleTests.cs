@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using Jallevan.LoginBilling.Desktop;
-using Stubs;
 using Xunit;
 
 namespace LorbeNo.Tests;
@@ -107,30 +106,5 @@ public class LibraryRuleTests
         Assert.False(Keyholes.VerifyAdd("other", add));
         Assert.False(Keyholes.VerifyAdd("app", add with { Role = "parent" }));
         Assert.False(Keyholes.VerifyAdd("app", add with { Signer = key }));
-    }
-
-    [Fact]
-    public async Task FirstReplySettlesTheRequestEvenWhenRefused()
-    {
-        var google = LibraryKit.Google;
-        var local = LibraryTests.Local(google);
-        using var request = await local.MakeRequestAsync("google", google.OpenBrowser);
-        var (id, key, _) = LibraryTests.ReadQr(request.Qr);
-        var refused = await local.TakeAsync(LibraryTests.Return(id, key, LibraryTests.Reply(google, id, "u1", LibraryKit.Purchase(state: 1).Sig)));
-        Assert.Equal(new LocalOutcome(null, null, "proof_invalid"), refused);
-        var late = await Assert.ThrowsAsync<LoginBillingException>(() => local.TakeAsync(LibraryTests.Return(id, key, LibraryTests.Reply(google, id, "u1"))));
-        Assert.Equal("request_gone", late.Code);
-        Assert.Null(local.PaidUntil());
-    }
-
-    [Fact]
-    public async Task ReplyFromAnotherAccountIsRefused()
-    {
-        var google = LibraryKit.Google;
-        var local = LibraryTests.Local(google);
-        using var request = await local.MakeRequestAsync("google", google.OpenBrowser);
-        var (id, key, _) = LibraryTests.ReadQr(request.Qr);
-        var error = await Assert.ThrowsAsync<LoginBillingException>(() => local.TakeAsync(LibraryTests.Return(id, key, LibraryTests.Reply(google, id, "u2"))));
-        Assert.Equal("other_account", error.Code);
     }
 }

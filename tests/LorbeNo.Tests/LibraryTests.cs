@@ -9,8 +9,12 @@ using Xunit;
 
 namespace LorbeNo.Tests;
 
-public class LibraryTests
+public sealed class LibraryTests : IDisposable
 {
+    LocalRequest? open;
+
+    public void Dispose() => open?.Dispose();
+
     static string Temp() => Path.Combine(Path.GetTempPath(), "lib-" + Guid.NewGuid().ToString("N"), "f");
 
     [Fact]
@@ -68,21 +72,22 @@ public class LibraryTests
         Assert.Equal(expected, DesktopLocal.IsLibraryQR(text));
     }
 
-    internal static DesktopLocal Local(SignInStandIn google, DeviceKeys? keys = null) =>
-        new(new LocalConfig(["client"], "client", Play: LibraryKit.Play), new MemoryPassStore(), google.CreateTransport())
+    static DesktopLocal Local(DeviceKeys? keys = null) =>
+        new(new LocalConfig(["client", "services"], "client", Play: LibraryKit.Play, AppleServicesId: "services",
+            AppleReturnUrl: "https://app.lorbe.example/return"), new MemoryPassStore(), LibraryKit.SignIn.CreateTransport())
         {
             Addresses = () => [IPAddress.Loopback],
             KeyholeSetup = keys is null ? null : new LocalKeyholes("app.lorbe", keys),
         };
 
     /// <summary>What the other computer answers: a Play proof and its own token for the same account, bound to the request id.</summary>
-    internal static string Reply(SignInStandIn google, string id, string sub, string? sig = null)
+    static string Reply(string id, string sub, string? sig = null)
     {
         var (data, signature) = LibraryKit.Purchase();
         return new JsonObject
         {
             ["v"] = 1, ["id"] = id, ["s"] = "google", ["data"] = data, ["sig"] = sig ?? signature,
-            ["pt"] = google.IdToken("google", LocalProofs.Nonce("lbp2", id), subject: sub),
+            ["pt"] = LibraryKit.SignIn.IdToken("google", LocalProofs.Nonce("lbp2", id), subject: sub),
         }.ToJsonString();
     }
 
@@ -93,19 +98,29 @@ public class LibraryTests
     }
 
     /// <summary>The return the other computer shows when it cannot reach this one: the reply sealed, without its length.</summary>
-    internal static string Return(string id, byte[] key, string reply) =>
+    static string Return(string id, byte[] key, string reply) =>
         LocalWire.JoinPrefix + "app.lorbe#lbr1:" + id + "." + Base64Url.EncodeToString(LocalWire.Seal(key, id, "reply", reply).AsSpan(4));
 
-    [Fact]
-    public async Task SignInKeepsTheAccountAndSignOutSettlesItsRequests()
+    /// <summary>A request made with Google sign-in, closed with the test, and its QR as the other computer reads it.</summary>
+    async Task<(DesktopLocal Local, LocalRequest Request, string Id, byte[] Key, JsonNode Qr)> RequestAsync()
     {
-        var google = LibraryKit.Google;
+        var local = Local();
+        open = await local.MakeRequestAsync("google", LibraryKit.SignIn.OpenBrowser);
+        var (id, key, qr) = ReadQr(open.Qr);
+        return (local, open, id, key, qr);
+    }
+
+    [Theory]
+    [InlineData("google")]
+    [InlineData("apple")]
+    public async Task SignInKeepsTheAccountAndSignOutSettlesItsRequests(string provider)
+    {
         var keys = new DeviceKeys(new MemoryDeviceKeyStore());
-        var local = Local(google, keys: keys);
-        await local.SignInLocalAsync("google", google.OpenBrowser);
-        Assert.Equal(new LocalSignIn("google", DeviceKeys.AccountHash("google", "u1")), local.KeptSignIn());
+        var local = Local(keys);
+        await local.SignInLocalAsync(provider, LibraryKit.SignIn.OpenBrowser);
+        Assert.Equal(new LocalSignIn(provider, DeviceKeys.AccountHash(provider, "u1")), local.KeptSignIn());
         Assert.NotNull(keys.Pub);
-        using var request = await local.MakeRequestAsync("google", google.OpenBrowser);
+        using var request = await local.MakeRequestAsync(provider, LibraryKit.SignIn.OpenBrowser);
         local.SignOutLocal();
         Assert.Null(local.SignedInProvider);
         var gone = await Assert.ThrowsAsync<LoginBillingException>(() => request.AwaitPaidAsync());
@@ -115,10 +130,7 @@ public class LibraryTests
     [Fact]
     public async Task LocalRequestIsTakenToItsEndOverTcp()
     {
-        var google = LibraryKit.Google;
-        var local = Local(google);
-        using var request = await local.MakeRequestAsync("google", google.OpenBrowser);
-        var (id, key, qr) = ReadQr(request.Qr);
+        var (local, request, id, key, qr) = await RequestAsync();
         using var tcp = new TcpClient();
         await tcp.ConnectAsync(IPAddress.Loopback, qr["p"]!.GetValue<int>());
         var stream = tcp.GetStream();
@@ -126,7 +138,7 @@ public class LibraryTests
         var hello = JsonNode.Parse(await LocalWire.ReadFrameAsync(stream, key, id, "hello", default))!;
         // The hello is the one the scanned QR promised.
         Assert.Equal(qr["h"]!.GetValue<string>(), Keyholes.HelloHash(hello["t"]!.GetValue<string>(), null, null));
-        await stream.WriteAsync(LocalWire.Seal(key, id, "reply", Reply(google, id, "u1")));
+        await stream.WriteAsync(LocalWire.Seal(key, id, "reply", Reply(id, "u1")));
         Assert.Contains("\"taken\":true", await LocalWire.ReadFrameAsync(stream, key, id, "taken", default));
         var outcome = await request.AwaitOutcomeAsync();
         Assert.Equal(new LocalPaid("pro", outcome.Paid!.Until, "google"), outcome.Paid);
@@ -136,16 +148,32 @@ public class LibraryTests
     [Fact]
     public async Task ReturnIsTakenAndPaidUntilLapsesAfterGoogleDays()
     {
-        var google = LibraryKit.Google;
-        var local = Local(google);
-        using var request = await local.MakeRequestAsync("google", google.OpenBrowser);
-        var (id, key, _) = ReadQr(request.Qr);
-        var outcome = await local.TakeAsync(Return(id, key, Reply(google, id, "u1")));
+        var (local, _, id, key, _) = await RequestAsync();
+        var outcome = await local.TakeAsync(Return(id, key, Reply(id, "u1")));
         Assert.Equal(outcome.Paid, local.PaidUntil());
         local.Clock = () => outcome.Paid!.Until!.Value.AddSeconds(-1);
         Assert.NotNull(local.PaidUntil());
         local.Clock = () => outcome.Paid!.Until!.Value;
         Assert.Null(local.PaidUntil());
+    }
+
+    [Fact]
+    public async Task FirstReplySettlesTheRequestEvenWhenRefused()
+    {
+        var (local, _, id, key, _) = await RequestAsync();
+        var refused = await local.TakeAsync(Return(id, key, Reply(id, "u1", LibraryKit.Purchase(state: 1).Sig)));
+        Assert.Equal(new LocalOutcome(null, null, "proof_invalid"), refused);
+        var late = await Assert.ThrowsAsync<LoginBillingException>(() => local.TakeAsync(Return(id, key, Reply(id, "u1"))));
+        Assert.Equal("request_gone", late.Code);
+        Assert.Null(local.PaidUntil());
+    }
+
+    [Fact]
+    public async Task ReplyFromAnotherAccountIsRefused()
+    {
+        var (local, _, id, key, _) = await RequestAsync();
+        var error = await Assert.ThrowsAsync<LoginBillingException>(() => local.TakeAsync(Return(id, key, Reply(id, "u2"))));
+        Assert.Equal("other_account", error.Code);
     }
 
     [Fact]

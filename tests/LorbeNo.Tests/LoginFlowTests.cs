@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Jallevan.LoginBilling.Desktop;
 using Xunit;
+using static LorbeNo.Tests.TestKit;
 
 namespace LorbeNo.Tests;
 
@@ -13,21 +14,12 @@ public class LoginFlowTests
 {
     const string App = "lorbeno";
 
-    static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; !done(); i++)
-        {
-            Assert.True(i < 1500, "the flow did not get there");
-            await Task.Delay(20);
-        }
-    }
-
     [Fact]
     public async Task SignInQrExpiresRenewsGivesACodeIsAdmittedByThePhoneAndSignsOut()
     {
         // The system browser is the sign-in stand-in's xdg-open, which exists only off Windows.
         if (OperatingSystem.IsWindows()) return;
-        var google = LibraryKit.Google;
+        var google = LibraryKit.SignIn;
         using var server = new Stubs.KeyholeServer(App, 0);
         var keyStore = new MemoryDeviceKeyStore();
         using var platform = new LoginPlatform(new LoginConfig("client", Audiences: ["client"]), "ws" + server.BaseUrl[4..] + "/signal",

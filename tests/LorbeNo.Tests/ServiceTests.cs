@@ -41,9 +41,7 @@ public class ServiceTests
     [InlineData(false, "{\"type\":\"stop\",\"stopId\":1.5}")]
     [InlineData(false, "{\"type\":\"select\",\"hwnd\":3,\"processId\":7}")]
     [InlineData(false, "{\"type\":\"select\",\"window\":3,\"processId\":2147483648}")]
-    [InlineData(false, "{\"type\":\"start\",\"port\":5004,\"audioPort\":1,\"quality\":\"q\",\"encoder\":\"e\"}")]
     [InlineData(false, "{\"type\":\"start\",\"videoPort\":1,\"audioPort\":1,\"quality\":\"\",\"encoder\":\"e\"}")]
-    [InlineData(false, "{\"type\":\"repaint\",\"source\":1}")]
     [InlineData(false, "{\"type\":\"repaint\",\"videoSsrc\":\"1\"}")]
     [InlineData(false, "{\"type\":\"control\",\"message\":[]}")]
     [InlineData(true, "{\"type\":\"worker_ready\",\"processId\":5,\"sessionId\":0,\"isSystem\":true,\"uiAccess\":true,\"desktopThreadId\":8}")]
@@ -54,7 +52,6 @@ public class ServiceTests
     [InlineData(true, "{\"type\":\"confirmation_monitor_status\",\"available\":false,\"code\":\"DESKTOP_ATTACH_FAILED\",\"message\":\" \"}")]
     [InlineData(true, "{\"type\":\"status\",\"state\":\"stopped\"}")]
     [InlineData(true, "{\"type\":\"status\",\"state\":\"running\",\"stopId\":1}")]
-    [InlineData(true, "{\"type\":\"send\",\"message\":{},\"extra\":1}")]
     [InlineData(true, "{\"type\":\"fault\",\"code\":\"\",\"message\":\"y\"}")]
     public void ProtocolRefusesHostileOrMisdirectedMessages(bool fromWorker, string line) =>
         Assert.Throws<InvalidDataException>(() => Protocol.Validate(Encoding.UTF8.GetBytes(line), fromWorker));

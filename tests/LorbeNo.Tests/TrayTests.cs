@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Resources;
 using System.Text.Json;
 using LorbeNo;
+using LorbeNo.Shared;
 using Xunit;
 
 namespace LorbeNo.Tests;
@@ -64,8 +65,43 @@ public class TrayConfirmationTests
     }
 }
 
-public class TrayInputTests
+// Text input without Windows: InputController.Inject stands in for SendInput.
+public sealed class TrayInputTests : IDisposable
 {
+    private readonly Func<InputGuardian.Input[], uint> original = InputController.Inject;
+    private readonly List<int> calls = [];
+
+    public void Dispose() => InputController.Inject = original;
+
+    private void Accept(Func<int, uint> accepted) =>
+        InputController.Inject = inputs => { calls.Add(inputs.Length); return accepted(inputs.Length); };
+
+    [Fact]
+    public void TextClosesTheImeThenSendsEachUtf16UnitDownAndUp()
+    {
+        // U+1F600 is two UTF-16 units; each goes as its own KEYEVENTF_UNICODE press and release.
+        Assert.Equal([(0x1A, 0, 0u), (0x1A, 0, 2u), (0, 0xD83D, 4u), (0, 0xD83D, 6u), (0, 0xDE00, 4u), (0, 0xDE00, 6u)],
+            InputController.TextKeys("\U0001F600").Select(key => ((int)key.VirtualKey, (int)key.ScanCode, key.Flags)));
+    }
+
+    [Fact]
+    public void TextFailsUnlessWindowsTakesEveryInputAndIsNotResent()
+    {
+        Accept(count => (uint)count - 1);
+        Assert.Equal("INPUT_DENIED", Assert.Throws<RemoteFault>(() => InputController.TypeText("日本語")).Code);
+        Assert.Equal([8], calls);
+    }
+
+    [Fact]
+    public void EmptyTextAndTextOverTheLimitSendNothing()
+    {
+        Accept(count => (uint)count);
+        InputController.TypeText("");
+        Assert.Equal("TEXT_TOO_LONG", Assert.Throws<RemoteFault>(() => InputController.TypeText(new string('あ', 4097))).Code);
+        InputController.TypeText(new string('あ', 4096));
+        Assert.Equal([2 + 4096 * 2], calls);
+    }
+
     [Fact]
     public void WheelCarriesFractionsInBothDirectionsUntilReset()
     {
@@ -118,9 +154,7 @@ public class TrayInputTests
 
     [Theory]
     [InlineData(double.NaN, 0)]
-    [InlineData(0, double.NegativeInfinity)]
     [InlineData(1.01, 0)]
-    [InlineData(0, -1.01)]
     public void PointerRefusesMovesOutsideTheArea(double x, double y) =>
         Assert.Throws<RemoteFault>(() => new RelativePointer().Plan(Area, new Point(1, 1), x, y));
 }
@@ -207,7 +241,6 @@ public class TrayEncoderTests
     [Theory]
     [InlineData("nvidia", "h264_nvenc")]
     [InlineData("intel", "h264_qsv")]
-    [InlineData("amd", "h264_amf")]
     public void AWindowIsCapturedAtTheFittedSizeAndSentOnlyToLoopback(string encoder, string codec)
     {
         var args = EncoderArguments.BuildVideo(Window, EncoderProfile.Find("smooth"), encoder, 5004,

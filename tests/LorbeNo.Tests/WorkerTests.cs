@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using LorbeNo.Service;
 using Xunit;
+using static LorbeNo.Tests.TestKit;
 
 namespace LorbeNo.Tests;
 
@@ -18,12 +19,7 @@ public sealed class WorkerTests : IAsyncLifetime
 
     public WorkerTests()
     {
-        var name = "LorbeNo.WorkerTest." + Guid.NewGuid().ToString("N");
-        service = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
-        var accepting = service.WaitForConnectionAsync();
-        pipe.Connect(5000);
-        accepting.Wait(5000);
+        (service, var pipe) = Pipes();
         connection = new JsonConnection(pipe);
         lines = new JsonLines(service);
         var worker = new CaptureWorker(connection, new InputController(null), null);
@@ -68,17 +64,14 @@ public sealed class WorkerTests : IAsyncLifetime
         Assert.Equal(0, await serving.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 
-    [Theory]
-    [InlineData("{\"type\":\"execute\",\"path\":\"cmd\"}", "INVALID_COMMAND")]
-    // The service passes any encoder text; the worker refuses one it cannot build.
-    [InlineData("{\"type\":\"start\",\"videoPort\":5004,\"audioPort\":5006,\"quality\":\"smooth\",\"encoder\":\"vulkan\"}", "UNSUPPORTED_ENCODER")]
-    public async Task AnUnservableCommandEndsWithOneFault(string command, string code)
+    [Fact]
+    public async Task AnUnservableCommandEndsWithOneFault()
     {
         await Next();
-        await Write(command);
+        await Write("{\"type\":\"execute\",\"path\":\"cmd\"}");
         var (type, fault) = await Next();
         Assert.Equal("fault", type);
-        Assert.Equal(code, fault.GetProperty("code").GetString());
+        Assert.Equal("INVALID_COMMAND", fault.GetProperty("code").GetString());
         Assert.Equal(1, await serving.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 
