@@ -63,12 +63,12 @@ public sealed class KeyholeServer : IDisposable
     /// Puts a key on a new account, as the phone app's own sign-in does on routes the desktop never
     /// calls; the adds it signs then bring other keys onto that account.
     /// </summary>
-    public string Enroll(string pub, string role = "parent")
+    public string Enroll(string pub)
     {
         lock (gate)
         {
             var entry = NewId();
-            keys[pub] = (NewId(), entry, role);
+            keys[pub] = (NewId(), entry, "parent");
             return entry;
         }
     }

@@ -40,13 +40,13 @@ public sealed class SignInStandIn
     public HttpMessageHandler CreateTransport() => new Transport(this);
 
     /// <summary>An ID token of this provider, signed with the key the key-set URLs serve.</summary>
-    public string IdToken(string provider, string nonce, string? audience = null, DateTimeOffset? issued = null, string? subject = null)
+    public string IdToken(string provider, string nonce, string? subject = null)
     {
-        var at = (issued ?? DateTimeOffset.UtcNow).ToUnixTimeSeconds();
+        var at = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var claims = new JsonObject
         {
             ["iss"] = provider == "apple" ? "https://appleid.apple.com" : "https://accounts.google.com",
-            ["aud"] = audience ?? (provider == "apple" ? appleServicesId : googleClientId),
+            ["aud"] = provider == "apple" ? appleServicesId : googleClientId,
             ["sub"] = subject ?? Subject, ["nonce"] = nonce, ["iat"] = at, ["exp"] = at + 3600,
         };
         var input = B64(new JsonObject { ["alg"] = "RS256", ["kid"] = kid, ["typ"] = "JWT" }) + "." + B64(claims);
