@@ -552,7 +552,7 @@ public sealed class HostController : IAsyncDisposable
                 // Epochs are kept per source even with no current state, so a later state naming
                 // that source still receives its timestamp.
                 videoEpochs[source] = timestamp;
-                if (currentState?["videoSsrc"]!.GetValue<uint>() == source && transport != null)
+                if (currentState?["videoSsrc"]?.GetValue<uint>() == source && transport != null)
                 {
                     currentState["videoTimestamp"] = timestamp;
                     await transport.SendAsync(new { type = "send", message = currentState });

@@ -79,16 +79,18 @@ internal sealed class LoginFlow
                 Set(LoginState.Admitted);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
-            catch (LoginBillingException exception)
+            catch (Exception exception)
             {
                 if (ct.IsCancellationRequested) return;
+                // Any other failure, such as a broken connection, is shown by its message.
+                var code = exception is LoginBillingException known ? known.Code : exception.Message;
                 // A run counts as signed out when sign-in is required, or when a sign-in run fails
                 // before any QR appears for a reason other than an expired or gone request.
-                var signedOut = exception.Code == "signin_required" ||
-                                (fromSignIn && Qr is null && exception.Code
+                var signedOut = code == "signin_required" ||
+                                (fromSignIn && Qr is null && code
                                     is not ("request_expired" or "request_gone"));
-                if (signedOut) Set(LoginState.SignedOut, failure: exception.Code);
-                else Set(LoginState.NotAdmitted, failure: exception.Code);
+                if (signedOut) Set(LoginState.SignedOut, failure: code);
+                else Set(LoginState.NotAdmitted, failure: code);
             }
         });
     }

@@ -42,7 +42,8 @@ internal sealed class LoginPlatform : ILoginPlatform, IDisposable
 			inner = worker;
 		}
 
-		http = new HttpClient(inner)
+		// A supplied transport stays open for its other clients when this platform is disposed.
+		http = new HttpClient(inner!, disposeHandler: transport == null)
 		{
 			Timeout = TimeSpan.FromSeconds(15)
 		};

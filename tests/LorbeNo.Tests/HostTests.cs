@@ -93,6 +93,18 @@ public sealed class HostTests
             await peer.GetStream().WriteAsync("{\"type\":\"pointer\",\"x\":0.25}\n"u8.ToArray());
             Assert.Equal(0.25, (await worker.Next("control")).GetProperty("message").GetProperty("x").GetDouble());
 
+            // A state that names no video source, then a source's first RTP packet: its epoch
+            // leaves that state alone and the session goes on.
+            await worker.Send(new { type = "send", message = new { type = "state", width = 1280 } });
+            Assert.Contains("\"state\"", await new StreamReader(peer.GetStream()).ReadLineAsync());
+            var reports = 0;
+            host.Statistics += stats => { if (stats.GetProperty("videoPackets").GetInt64() > 0) reports++; };
+            using (var rtp = new UdpClient())
+                await rtp.SendAsync(new byte[] { 0x80, 96, 0, 1, 0, 0, 0, 9, 0, 0, 0, 7 }, new IPEndPoint(IPAddress.Loopback, start.GetProperty("videoPort").GetInt32()));
+            // The second report counting the packet comes after its epoch.
+            await Until(() => reports >= 2);
+            Assert.True(host.Connected);
+
             // A reset, not a clean close: the transport declares peer_disconnected.
             peer.Client.Close(0);
         }
@@ -270,12 +282,13 @@ public sealed class HostTests
     private sealed class TestWorker
     {
         private readonly Channel<JsonElement> received = Channel.CreateUnbounded<JsonElement>();
+        private JsonConnection? service;
         public bool ConfirmsStop { get; set; } = true;
 
         public JsonConnection Connect()
         {
             var (server, client) = Pipes();
-            var service = new JsonConnection(server);
+            var service = this.service = new JsonConnection(server);
             _ = service.ReadAsync(message =>
             {
                 received.Writer.TryWrite(message);
@@ -285,6 +298,8 @@ public sealed class HostTests
             _ = service.SendAsync(new { type = "worker_ready", processId = Environment.ProcessId });
             return new JsonConnection(client);
         }
+
+        public Task Send(object message) => service!.SendAsync(message);
 
         public async Task<JsonElement> Next(string type)
         {

@@ -76,4 +76,32 @@ public class LoginFlowTests
         Assert.Null(platform.SignedInProvider);
         Assert.False(platform.HasKey);
     }
+
+    [Fact]
+    public async Task ASignInWhoseAnswerBreaksOffEndsWithItsFailureShown()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        using var platform = new LoginPlatform(new LoginConfig("client", Audiences: ["client"]), "ws://localhost/v1/signal",
+            _ => { }, new CutOff(), new MemoryPassStore(), new MemoryDeviceKeyStore());
+        platform.Local.Addresses = () => [IPAddress.Loopback];
+        var flow = new LoginFlow(platform);
+        using (LibraryKit.SignIn.AsSystemBrowser())
+        {
+            await flow.SignInAsync("google");
+            await Until(() => !flow.Busy);
+        }
+        Assert.Equal((LoginState.SignedOut, "connection reset"), (flow.State, flow.Failure));
+    }
+
+    /// <summary>A server that sends its headers and drops the connection in the body.</summary>
+    sealed class CutOff : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage { RequestMessage = request, Content = new StreamContent(new Reset()) });
+
+        sealed class Reset : MemoryStream
+        {
+            public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default) => throw new IOException("connection reset");
+        }
+    }
 }
