@@ -70,9 +70,10 @@ public sealed class CngDeviceKeyStore : IDeviceKeyStore
 
     public StoredKey? Read()
     {
+        ECDsa? key = null;
         try
         {
-            var key = keys.Open();
+            key = keys.Open();
             // A missing account file counts as an empty account.
             var account = File.Exists(accountPath) ? File.ReadAllText(accountPath).Trim() : "";
             // A key and a non-empty account are both needed.
@@ -82,7 +83,12 @@ public sealed class CngDeviceKeyStore : IDeviceKeyStore
             if (key != null || File.Exists(accountPath)) Remove();
             return null;
         }
-        catch (Exception e) { throw Failed(e); }
+        catch (Exception e)
+        {
+            // The caller gets no key on failure, so an opened one is released here.
+            key?.Dispose();
+            throw Failed(e);
+        }
     }
 
     public StoredKey Create(string account)

@@ -66,17 +66,20 @@ public sealed class FileDeviceKeyStore : IDeviceKeyStore
         // key_store_unavailable.
         if (!File.Exists(path)) return null;
 
+        ECDsa? key = null;
         try
         {
             var text = JsonNode.Parse(File.ReadAllBytes(path))!.AsObject();
             // No curve is given here: the imported PKCS#8 sets it.
-            var key = ECDsa.Create();
+            key = ECDsa.Create();
             key.ImportPkcs8PrivateKey(
                 Base64Url.DecodeFromChars(text["key"]!.GetValue<string>()), out _);
             return new StoredKey(text["account"]!.GetValue<string>(), key);
         }
         catch (Exception)
         {
+            // The caller gets no key on failure, so it is released here.
+            key?.Dispose();
             throw new LoginBillingException("key_store_unavailable");
         }
     }
