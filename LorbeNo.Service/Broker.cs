@@ -102,7 +102,7 @@ internal sealed class Broker
         {
             var attributes = new Native.SecurityAttributes
             { Length = Marshal.SizeOf<Native.SecurityAttributes>(), Descriptor = descriptor };
-            // 双方向・重叠I/O・WRITE_DAC、初回はFIRST_PIPE_INSTANCE。バイトモードでリモート接続を拒否する。
+            // 双方向・重複I/O・WRITE_DAC、初回はFIRST_PIPE_INSTANCE。バイトモードでリモート接続を拒否する。
             var handle = Native.CreateNamedPipeW(@"\\.\pipe\" + name,
                 0x40040003u | (first ? 0x80000u : 0u),
                 0x8u,
@@ -327,7 +327,7 @@ internal sealed class Broker
         finally { Native.LocalFree(replacement); }
         using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(5));
         var accept = server.WaitForConnectionAsync(deadline.Token);
-        // 読み書き接続、OPEN_EXISTING、重叠I/Oと識別レベルのSQOSで開く。
+        // 読み書き接続、OPEN_EXISTING、重複I/Oと識別レベルのSQOSで開く。
         var handle = Native.CreateFileW(@"\\.\pipe\" + name,
             0x0012019Bu, 0, 0, 3, 0x40110000u, 0);
         if (handle.IsInvalid) { handle.Dispose(); throw new Win32Exception(Marshal.GetLastWin32Error()); }

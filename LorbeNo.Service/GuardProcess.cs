@@ -11,8 +11,8 @@ namespace LorbeNo.Service;
 /// </summary>
 internal sealed class GuardProcess
 {
-    private const uint WaitFailed = uint.MaxValue;
-    private const uint WaitTimeout = 258;
+    internal const uint WaitFailed = uint.MaxValue;
+    internal const uint WaitTimeout = 258;
     private const uint ExitTimeoutMilliseconds = 5000;
     private KernelHandle process;
     private readonly Action<string>? logger;

@@ -60,10 +60,10 @@ internal static class Protocol
         foreach(var v in badConfirmations) { try{Validate(Encoding.UTF8.GetBytes(v),true);throw new Exception("不正な確認通知を受理しました。");}catch(InvalidDataException){} }
         try{Validate("{\"type\":\"execute\"}"u8.ToArray(),true);return 1;}catch(InvalidDataException){}
         // One byte past 1 MiB with no newline must be refused.
-        using(var oversized=new MemoryStream(new byte[(1024*1024)+1])){try{new JsonLines(oversized).ReadAsync().GetAwaiter().GetResult();return 1;}catch(InvalidDataException){}}
+        using(var oversized=new MemoryStream(new byte[JsonLines.MaxLine+1])){try{new JsonLines(oversized).ReadAsync().GetAwaiter().GetResult();return 1;}catch(InvalidDataException){}}
         // Exactly 1 MiB followed by a newline is accepted, and the newline is not counted in the
         // returned length.
-        using(var exact=new MemoryStream(Enumerable.Repeat((byte)' ',1024*1024).Append((byte)'\n').ToArray())){if(new JsonLines(exact).ReadAsync().GetAwaiter().GetResult()?.Length!=1024*1024)return 1;}
+        using(var exact=new MemoryStream(Enumerable.Repeat((byte)' ',JsonLines.MaxLine).Append((byte)'\n').ToArray())){if(new JsonLines(exact).ReadAsync().GetAwaiter().GetResult()?.Length!=JsonLines.MaxLine)return 1;}
         using var multiple=new MemoryStream("{\"type\":\"stop\",\"stopId\":1}\n{\"type\":\"shutdown\"}\n"u8.ToArray());var lines=new JsonLines(multiple);
         // After the last line, ReadAsync returns null.
         if(Validate(lines.ReadAsync().GetAwaiter().GetResult(),false)!="stop"||Validate(lines.ReadAsync().GetAwaiter().GetResult(),false)!="shutdown"||lines.ReadAsync().GetAwaiter().GetResult()!=null)return 1;

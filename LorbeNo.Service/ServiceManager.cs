@@ -135,12 +135,12 @@ internal static class ServiceManager
                     "LocalSystem",
                     "",
                     DisplayName),
-                    "ChangeServiceConfigW(service, 0x10, 2, 1, Quote(location.Service), \"\", 0, null, \"LocalSystem\", \"\", DisplayName)");
+                    "ChangeServiceConfigW");
                 var description = new Description { Text = "選択したウィンドウと確認ポップアップの取得・入力を同じ接続で扱います。" };
                 Native.Check(ChangeServiceConfig2W(service,
                     1,
                     ref description),
-                    "ChangeServiceConfig2W(service, 1, ref description)");
+                    "ChangeServiceConfig2W");
                 ConfigureRecovery(service);
                 Start(service);
             }
@@ -154,7 +154,7 @@ internal static class ServiceManager
                 // The service is stopped before deletion. Deletion completes only after the handle
                 // closes, which happens when this block ends.
                 if(command == Command.Uninstall)
-                    Native.Check(DeleteService(service), "DeleteService(service)");
+                    Native.Check(DeleteService(service), "DeleteService");
             }
         }
         if(command == Command.Uninstall) WaitForDeletion(manager);
@@ -178,7 +178,7 @@ internal static class ServiceManager
         try
         {
             Native.Check(QueryServiceConfigW(service, pointer, needed, out _),
-                "QueryServiceConfigW(service, memory, length, out _)");
+                "QueryServiceConfigW");
             var config = Marshal.PtrToStructure<Config>(pointer);
             if(!string.Equals(config.BinaryPath, Quote(executable), StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(config.Account, "LocalSystem", StringComparison.OrdinalIgnoreCase)
@@ -192,7 +192,7 @@ internal static class ServiceManager
     }
     private static Native.ServiceStatus Status(ScHandle service)
     {
-        Native.Check(QueryServiceStatus(service, out var status), "QueryServiceStatus(service, out var status)");
+        Native.Check(QueryServiceStatus(service, out var status), "QueryServiceStatus");
         return status;
     }
     private static void Start(ScHandle service)
@@ -291,14 +291,14 @@ internal static class ServiceManager
         Native.Check(ChangeServiceConfig2W(service,
             2,
             ref failure),
-            "ChangeServiceConfig2W(service, 2, ref recovery)");
+            "ChangeServiceConfig2W");
         // With 0, recovery runs only when the process ends without reporting a stop, not when it
         // stops with a nonzero exit code.
         var flags = new FailureFlags { OnNonCrashFailures = 0 };
         Native.Check(ChangeServiceConfig2W(service,
                 4,
                 ref flags),
-            "ChangeServiceConfig2W(service, 4, ref flags)");
+            "ChangeServiceConfig2W");
     }
     private static void WaitForDeletion(ScHandle manager)
     {

@@ -40,7 +40,7 @@ internal sealed class WorkerProcess:IDisposable
                     9,
                     ref limits,
                     (uint)Marshal.SizeOf<Native.ExtendedLimits>()),
-                "Native.SetInformationJobObject(job, 9, ref limits, (uint)Marshal.SizeOf<Native.ExtendedLimits>())");
+                "SetInformationJobObject");
             var (handle, id) = StartHostMode(
                 executable,
                 $"--worker {pipe} --guard {guardPipe}",
@@ -63,17 +63,17 @@ internal sealed class WorkerProcess:IDisposable
     {
         Native.Check(Native.OpenProcessToken(Native.GetCurrentProcess(),
             0xB,
-            out var original), "Native.OpenProcessToken(Native.GetCurrentProcess(), 0xB, out var original)");
+            out var original), "OpenProcessToken");
         using(original)
         {
             Native.Check(Native.DuplicateTokenEx(original,SessionTokenAccess,0,
                 2,1,out var token),
-                "Native.DuplicateTokenEx(original, SessionTokenAccess, 0, 2, 1, out var token)");
+                "DuplicateTokenEx");
             using(token)
             {
                 // Information class 12 sets the token's session id.
                 Native.Check(Native.SetTokenInformation(token,12,
-                    ref session,sizeof(uint)),"Native.SetTokenInformation(token, 12, ref session, 4)");
+                    ref session,sizeof(uint)),"SetTokenInformation");
                 KernelHandle? process = null;
                 try
                 {
@@ -89,12 +89,12 @@ internal sealed class WorkerProcess:IDisposable
                         new StringBuilder($"\"{executable}\" {arguments}"),0,0,false,
                         0x08000004,0,
                         Path.GetDirectoryName(executable)!,ref startup,out var info),
-                        "Native.CreateProcessAsUserW(token, executable,\n                        new StringBuilder($\"\\\"{executable}\\\" {arguments}\"), 0, 0, false,\n                        0x08000004, 0, Path.GetDirectoryName(executable)!, ref startup, out var info)");
+                        "CreateProcessAsUserW");
                     process = new(info.Process);
                     using var thread = new KernelHandle(info.Thread);
                     if(job is not null)
                         Native.Check(Native.AssignProcessToJobObject(job,process),
-                            "Native.AssignProcessToJobObject(job, process)");
+                            "AssignProcessToJobObject");
                     if(Native.ResumeThread(thread) == uint.MaxValue) 
                         throw new Win32Exception(Marshal.GetLastWin32Error());
                     return (process, info.ProcessId);
@@ -103,10 +103,10 @@ internal sealed class WorkerProcess:IDisposable
                 {
                     try
                     {
-                        // 258 means still running. A failure after creation terminates the
+                        // A timeout means still running. A failure after creation terminates the
                         // suspended process instead of leaving it behind.
-                        if(process is not null && Native.WaitForSingleObject(process,0) == 258)
-                            Native.Check(Native.TerminateProcess(process,1),"Native.TerminateProcess(process, 1)");
+                        if(process is not null && Native.WaitForSingleObject(process,0) == GuardProcess.WaitTimeout)
+                            Native.Check(Native.TerminateProcess(process,1),"TerminateProcess");
                     }
                     finally { process?.Dispose(); }
                     throw;
@@ -119,21 +119,21 @@ internal sealed class WorkerProcess:IDisposable
     /// </summary>
     internal void WaitForExit(uint milliseconds)
     {
-        if(Native.WaitForSingleObject(process,milliseconds) == 0xFFFFFFFF)
+        if(Native.WaitForSingleObject(process,milliseconds) == GuardProcess.WaitFailed)
             throw new Win32Exception(Marshal.GetLastWin32Error());
     }
     public void Dispose()
     {
         try
         {
-            Native.Check(Native.TerminateJobObject(job,1),"Native.TerminateJobObject(job, 1)");
+            Native.Check(Native.TerminateJobObject(job,1),"TerminateJobObject");
             var timer = Stopwatch.StartNew();
             while(true)
             {
                 Native.Check(Native.QueryInformationJobObject(job,
                     1,out var accounting,
                     (uint)Marshal.SizeOf<Native.JobAccounting>(),0),
-                    "Native.QueryInformationJobObject(job, 1, out var accounting,\n                    (uint)Marshal.SizeOf<Native.JobAccounting>(), 0)");
+                    "QueryInformationJobObject");
                 // Terminating the job is asynchronous. Processes are counted until none remain,
                 // polling every 20 ms for up to 5 s.
                 if(accounting.ActiveProcesses == 0) break;
