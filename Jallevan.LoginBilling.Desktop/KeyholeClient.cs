@@ -49,12 +49,12 @@ public sealed class KeyholeClient
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + Interlocked.Read(in offsetMs);
         var nonce = Keyholes.NewNonce();
         // A span cannot be captured by the lambda, so the body is copied.
-        var hash = body.ToArray();
+        var bodyCopy = body.ToArray();
         return keys.With((signer, pub) =>
         {
             if (expectedKey != null && expectedKey != pub) return null;
             return Keyholes.HeaderValue(pub, now, nonce,
-                Keyholes.Sign(signer, Keyholes.RequestText(appId, pub, method, path, hash, origin, now, nonce)));
+                Keyholes.Sign(signer, Keyholes.RequestText(appId, pub, method, path, bodyCopy, origin, now, nonce)));
         }, account);
     }
 

@@ -23,24 +23,24 @@ public sealed record LocalReply(
         if (obj["v"]!.GetValue<int>() != 1) { throw new FormatException(); }
 
         Add? add = null;
-        if (obj["add"] is { } av)
+        if (obj["add"] is { } addNode)
         {
             // A malformed add block is ignored, leaving Add null, so the reply is still accepted.
-            try { add = Add.FromJson(av); }
+            try { add = Add.FromJson(addNode); }
             catch (LoginBillingException) { }
         }
 
         return new LocalReply(
-            S(obj["id"]) ?? throw new FormatException(),
-            S(obj["s"]) ?? throw new FormatException(),
-            S(obj["jws"]),
-            S(obj["data"]),
-            S(obj["sig"]),
-            S(obj["pt"]),
+            OptionalString(obj["id"]) ?? throw new FormatException(),
+            OptionalString(obj["s"]) ?? throw new FormatException(),
+            OptionalString(obj["jws"]),
+            OptionalString(obj["data"]),
+            OptionalString(obj["sig"]),
+            OptionalString(obj["pt"]),
             add);
     }
 
-    private static string? S(JsonNode? o) => o?.GetValue<string>();
+    private static string? OptionalString(JsonNode? o) => o?.GetValue<string>();
 }
 
 public static class LocalStore

@@ -13,7 +13,7 @@ static class LocalWire
 {
     const int NonceLen = 12, TagLen = 16;
     internal const int MaxFrame = 16384;
-    const string QrPrefix = "lbq4:";
+    internal const string QrPrefix = "lbq4:";
     /// <summary>
     /// \z rather than $ so a trailing newline is not accepted. The expiry is 1 to 15 decimal digits
     /// with no leading zero.
@@ -89,10 +89,10 @@ static class LocalWire
         Encoding.UTF8.GetBytes($"lbl2|{id}|{dir}");
     internal static bool AppIdFits(string appId) => JoinAppId.IsMatch(appId);
 
-    internal static string JoinLink(string? appId, string lbq4) =>
+    internal static string JoinLink(string? appId, string qr) =>
         appId != null && JoinAppId.IsMatch(appId)
-            ? $"{JoinPrefix}{appId}#{lbq4}"
-            : lbq4;
+            ? $"{JoinPrefix}{appId}#{qr}"
+            : qr;
     internal const string JoinPrefix = "https://login-billing.example/join/";
     internal static string MakeQr(string id, byte[] key,
         IEnumerable<IPAddress> addresses, int port, string? hash)
@@ -263,7 +263,7 @@ static class LocalWire
         { throw new LoginBillingException("qr_invalid"); }
     }
     // Adopt/assert return fragment. The confirmation tag is only 16 bytes; the
-    // signature length stays on the normal desktop signed-frame limit.
+    // sealed body's length stays on the normal desktop frame limit.
     const string ReturnPrefix = "lbr1:";
     internal static ReturnData ParseReturn(string text)
     {
@@ -271,10 +271,10 @@ static class LocalWire
         {
             var p = JoinFragment(text, ReturnPrefix).Split('.');
             if (p.Length != 2 || Keyholes.Canonical(p[0])?.Length != TagLen) throw new FormatException();
-            var sig = Keyholes.Canonical(p[1]);
-            // The signature must be between 28 and MaxFrame bytes.
-            if (sig == null || sig.Length < 28 || sig.Length > MaxFrame) throw new FormatException();
-            return new ReturnData(p[0], sig);
+            var sealedBody = Keyholes.Canonical(p[1]);
+            // The sealed body must hold a nonce and a tag, and fit in MaxFrame bytes.
+            if (sealedBody == null || sealedBody.Length < NonceLen + TagLen || sealedBody.Length > MaxFrame) throw new FormatException();
+            return new ReturnData(p[0], sealedBody);
         }
         catch (Exception ex) when (LocalProofs.IsBadInput(ex) || ex is NullReferenceException)
         { throw new LoginBillingException("qr_invalid"); }

@@ -70,11 +70,11 @@ public sealed class DesktopLocal
     public LocalSignIn? KeptSignIn()
     {
         var kept = Kept();
-        var p = de("provider");
-        var s = de("sub");
+        var p = Field("provider");
+        var s = Field("sub");
         return !string.IsNullOrEmpty(p) && !string.IsNullOrEmpty(s) ? new(p, DeviceKeys.AccountHash(p, s)) : null;
 
-        string? de(string name)
+        string? Field(string name)
         {
             // A non-string value reads as absent instead of throwing.
             try { return kept?[name]?.GetValue<string>(); }
@@ -131,8 +131,8 @@ public sealed class DesktopLocal
     public static bool IsLibraryQR(string text)
     {
         // The prefix test turns away most text before any parser runs.
-        if (!text.StartsWith("lbq4:", StringComparison.Ordinal)
-            && !text.StartsWith("https://login-billing.example/join/", StringComparison.Ordinal))
+        if (!text.StartsWith(LocalWire.QrPrefix, StringComparison.Ordinal)
+            && !text.StartsWith(LocalWire.JoinPrefix, StringComparison.Ordinal))
             return false;
         // Any one parser accepting the text is enough.
         foreach (var parse in new Func<string, object>[] { LocalWire.ParseQr, LocalWire.ParseBrowserQr, LocalWire.ParseCode, LocalWire.ParseReturn })

@@ -83,8 +83,8 @@ internal sealed class LoopbackReturn : IDisposable
                     : "The sign-in ended. Return to the app.";
                 // The provider text is cut to 64 characters and HTML-encoded because it is placed
                 // inside the page. The leading "</p><p>" closes the paragraph that Respond opens.
-                if (request.Post && query.TryGetValue("error", out var provider))
-                    text += "</p><p>Apple: " + WebUtility.HtmlEncode(provider.Length > 64 ? provider[..64] : provider);
+                if (request.Post && query.TryGetValue("error", out var providerError))
+                    text += "</p><p>Apple: " + WebUtility.HtmlEncode(providerError.Length > 64 ? providerError[..64] : providerError);
                 await Respond(stream, 200, text).ConfigureAwait(false);
                 return query;
             }
@@ -162,13 +162,13 @@ internal sealed class LoopbackReturn : IDisposable
         string? contentLength = null;
         foreach (var header in headers.Skip(1))
         {
-            var header_parts = header.Split(':', 2);
-            if (header_parts.Length != 2)
+            var headerParts = header.Split(':', 2);
+            if (headerParts.Length != 2)
                 continue;
-            if (header_parts[0].Trim().Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
-                contentType = header_parts[1].Trim();
-            else if (header_parts[0].Trim().Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
-                contentLength = header_parts[1].Trim();
+            if (headerParts[0].Trim().Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
+                contentType = headerParts[1].Trim();
+            else if (headerParts[0].Trim().Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
+                contentLength = headerParts[1].Trim();
         }
         // NumberStyles.None rejects signs and whitespace. A missing header parses from null and
         // fails. Either case, a body over 16384 bytes, or any media type other than

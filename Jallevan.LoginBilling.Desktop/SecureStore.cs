@@ -212,18 +212,18 @@ internal sealed class Wire
             if (!accepted)
                 throw new LoginBillingException("bad_response", status);
             var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-            int archived;
+            int read;
             await using (stream)
             {
                 var buffer = new MemoryStream();
                 var chunk = new byte[8192];
-                while ((archived = await stream.ReadAsync(chunk, ct).ConfigureAwait(false)) > 0)
+                while ((read = await stream.ReadAsync(chunk, ct).ConfigureAwait(false)) > 0)
                 {
                     // Checked before writing, so the buffer never exceeds 65536 bytes: exactly
                     // 65536 is accepted, and 65537 is rejected.
-                    if (buffer.Length + archived > MaxBody)
+                    if (buffer.Length + read > MaxBody)
                         throw new LoginBillingException("response_too_large", status);
-                    buffer.Write(chunk, 0, archived);
+                    buffer.Write(chunk, 0, read);
                 }
                 // Invalid UTF-8 becomes U+FFFD rather than throwing.
                 return (status, Encoding.UTF8.GetString(buffer.ToArray()));

@@ -57,8 +57,8 @@ public sealed class SignInStandIn
     public async Task OpenBrowser(Uri authorize)
     {
         var q = Form(authorize.Query.TrimStart('?'));
-        var at = authorize.GetLeftPart(UriPartial.Path);
-        if (at == GoogleAuth && q.GetValueOrDefault("client_id") == googleClientId
+        var endpoint = authorize.GetLeftPart(UriPartial.Path);
+        if (endpoint == GoogleAuth && q.GetValueOrDefault("client_id") == googleClientId
             && q.GetValueOrDefault("response_type") == "code" && q.GetValueOrDefault("code_challenge_method") == "S256")
         {
             var code = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
@@ -66,7 +66,7 @@ public sealed class SignInStandIn
             using var back = await Browser.GetAsync(q["redirect_uri"] + "?code=" + code + "&state=" + Uri.EscapeDataString(q["state"])).ConfigureAwait(false);
             back.EnsureSuccessStatusCode();
         }
-        else if (at == AppleAuth && appleServicesId is not null && q.GetValueOrDefault("client_id") == appleServicesId)
+        else if (endpoint == AppleAuth && appleServicesId is not null && q.GetValueOrDefault("client_id") == appleServicesId)
         {
             // Apple answers the app's return page in the fragment; that page sends it on to the
             // loopback address its state names, "<path>.<port>".
@@ -76,7 +76,7 @@ public sealed class SignInStandIn
             using var back = await Browser.PostAsync($"http://127.0.0.1:{state[(dot + 1)..]}/{state[..dot]}", form).ConfigureAwait(false);
             back.EnsureSuccessStatusCode();
         }
-        else throw new ArgumentException("no authorization of this stand-in: " + at, nameof(authorize));
+        else throw new ArgumentException("no authorization of this stand-in: " + endpoint, nameof(authorize));
     }
 
     /// <summary>
@@ -87,7 +87,7 @@ public sealed class SignInStandIn
     public IDisposable AsSystemBrowser()
     {
         var script = Path.Combine(AppContext.BaseDirectory, "signin-browser", "xdg-open");
-        File.SetUnixFileMode(script, (UnixFileMode)0b111_101_101);
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var path = Environment.GetEnvironmentVariable("PATH");
