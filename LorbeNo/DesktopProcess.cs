@@ -61,7 +61,7 @@ public sealed class DesktopProcess : IDisposable {
     var handles = Marshal.AllocHGlobal(nint.Size * 3);
     var initialized = false;
     SafeProcessHandle? owned = null;
-    var addressBook = IntPtr.Zero;
+    var environment = IntPtr.Zero;
     try {
       if (!InitializeProcThreadAttributeList(attributes, 1, 0, ref size)) throw Error("起動属性を初期化できませんでした。");
       initialized = true;
@@ -82,11 +82,11 @@ public sealed class DesktopProcess : IDisposable {
       var commandLine = new StringBuilder(string.Join(' ', (new[] { executable }).Concat(arguments).Select(QuoteArgument)));
       // The child gets the token user's environment instead of this process's. The block is
       // Unicode, so CREATE_UNICODE_ENVIRONMENT (0x400) is passed with it.
-      if (userToken != null && !CreateEnvironmentBlock(out addressBook, userToken, false)) throw Error("画面取得を行う利用者の環境を取得できませんでした。");
+      if (userToken != null && !CreateEnvironmentBlock(out environment, userToken, false)) throw Error("画面取得を行う利用者の環境を取得できませんでした。");
       ProcessInformation result;
       var created = userToken == null
         ? CreateProcess(executable, commandLine, IntPtr.Zero, IntPtr.Zero, true, 0x08000000 | 0x00080000, IntPtr.Zero, Path.GetDirectoryName(executable), ref startup, out result)
-        : CreateProcessAsUser(userToken, executable, commandLine, IntPtr.Zero, IntPtr.Zero, true, 0x08000000 | 0x00080000 | 0x00000400, addressBook, Path.GetDirectoryName(executable), ref startup, out result);
+        : CreateProcessAsUser(userToken, executable, commandLine, IntPtr.Zero, IntPtr.Zero, true, 0x08000000 | 0x00080000 | 0x00000400, environment, Path.GetDirectoryName(executable), ref startup, out result);
       if (!created) throw Error("映像の圧縮processを起動できませんでした。");
       owned = new SafeProcessHandle(result.Process, true); process = owned; ProcessId = result.ProcessId;
       // The primary thread handle is never used, so it is closed at once.
@@ -112,7 +112,7 @@ public sealed class DesktopProcess : IDisposable {
     } finally {
       // This runs on both success and failure. The attribute list is deleted only if it was
       // initialized, and both buffers are always freed.
-      if (addressBook != IntPtr.Zero) DestroyEnvironmentBlock(addressBook);
+      if (environment != IntPtr.Zero) DestroyEnvironmentBlock(environment);
       if (initialized) DeleteProcThreadAttributeList(attributes);
       Marshal.FreeHGlobal(attributes); Marshal.FreeHGlobal(handles);
     }

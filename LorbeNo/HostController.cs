@@ -325,7 +325,7 @@ public sealed class HostController : IAsyncDisposable
                         active.AcceptSessionExit();
                         // The user's token may shift away from the Room while this
                         // process is killed.
-                        if (transportRegistered) roomReclaims = 4;
+                        if (transportRegistered) roomReclaims = SessionOutcome.RoomReclaimLimit;
                     }
                     // The same stop task is reused if a user stop is already running.
                     // StopCoreAsync then publishes pendingOutcome as LastEnd and raises

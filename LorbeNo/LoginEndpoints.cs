@@ -19,8 +19,8 @@ internal sealed record LoginEndpoints(Uri KeyholeBase, Uri Signal, Uri Hosts)
 		}
 
 		string scheme = url.Scheme == "wss" ? "https" : "http";
-		string origin = $"{scheme}://{url.Authority}{url.AbsolutePath[..^Suffix.Length]}";
+		string keyholeBase = $"{scheme}://{url.Authority}{url.AbsolutePath[..^Suffix.Length]}";
 
-		return new LoginEndpoints(new Uri(origin), new Uri(origin + Suffix), new Uri(origin + "/hosts"));
+		return new LoginEndpoints(new Uri(keyholeBase), new Uri(keyholeBase + Suffix), new Uri(keyholeBase + "/hosts"));
 	}
 }

@@ -70,9 +70,9 @@ internal sealed class LoginFlow
             {
                 // A provider chosen in SignInAsync takes precedence over the platform's signed-in
                 // provider.
-                var has = provider ?? platform.SignedInProvider ?? throw new LoginBillingException("signin_required");
+                var chosenProvider = provider ?? platform.SignedInProvider ?? throw new LoginBillingException("signin_required");
                 // The admission is disposed when this run ends, whether it succeeds or fails.
-                using var admission = await platform.BeginAdmissionAsync(has, ct);
+                using var admission = await platform.BeginAdmissionAsync(chosenProvider, ct);
                 lock (gate) current = admission;
                 Set(LoginState.NotAdmitted, qr: admission.Qr);
                 await admission.AdmitAsync(ct);

@@ -34,12 +34,11 @@ internal sealed class LoginPlatform : ILoginPlatform, IDisposable
 		HttpMessageHandler? inner = transport;
 		if (transport == null)
 		{
-			SocketsHttpHandler worker = new()
+			inner = new SocketsHttpHandler
 			{
 				AllowAutoRedirect = false,
 				UseCookies = false
 			};
-			inner = worker;
 		}
 
 		// A supplied transport stays open for its other clients when this platform is disposed.

@@ -190,16 +190,16 @@ public sealed class MediaEncoder : IDisposable
             CaptureIdentity.VerifyAudioReader(audioPipe, audio.ProcessId);
             // read counts stereo frames, so read * 2 shorts are written. Silence holds 4800 stereo
             // frames, which is 100 ms at 48 kHz.
-            var frame = new short[32768];
+            var samples = new short[32768];
             var silence = new short[9600];
             var clock = Stopwatch.StartNew();
             var elapsed = TimeSpan.Zero;
             while (!stopping.IsCancellationRequested)
             {
-                var read = loopback?.ReadStereo(frame) ?? 0;
+                var read = loopback?.ReadStereo(samples) ?? 0;
                 if (read > 0)
                 {
-                    audioPipe.Write(System.Runtime.InteropServices.MemoryMarshal.AsBytes(frame.AsSpan(0, read * 2)));
+                    audioPipe.Write(System.Runtime.InteropServices.MemoryMarshal.AsBytes(samples.AsSpan(0, read * 2)));
                     audioPipe.Flush();
                     elapsed = clock.Elapsed;
                 }

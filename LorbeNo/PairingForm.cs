@@ -20,8 +20,8 @@ public sealed class PairingForm : Form
     private readonly Button makeCode = new();
     private readonly Button renew = new();
     private readonly Button signOut = new();
-    private readonly TextBox codeBox = TextBoxFor();
-    private readonly TextBox qrBox = TextBoxFor();
+    private readonly TextBox codeBox = ReadOnlyTextBox();
+    private readonly TextBox qrBox = ReadOnlyTextBox();
     internal PairingForm(
         LoginFlow flow,
         bool appleAvailable,
@@ -77,7 +77,7 @@ public sealed class PairingForm : Form
             // Stays disabled while the request runs, so a second click cannot start another one.
             makeCode.Enabled = false;
             status.Text = L10n.Text("参加コードを作っています。ブラウザに表示されたサインインの確認を完了してください。");
-            Refresh2Layout();
+            RelayoutShown();
             try { await Guard(flow.MakeCodeAsync); }
             finally
             {
@@ -85,7 +85,7 @@ public sealed class PairingForm : Form
                 // The status text is cleared only when a code came back. After a failure, the
                 // error text written by Guard stays.
                 if (flow.Code is not null) status.Text = "";
-                Refresh2Layout();
+                RelayoutShown();
             }
         };
         copyCode.Click += (_, _) =>
@@ -120,7 +120,7 @@ public sealed class PairingForm : Form
             picture.Image?.Dispose();
             Icon?.Dispose();
         };
-        Refresh2();
+        ShowState();
     }
 
     private static void Style(Button button, string text)
@@ -132,9 +132,9 @@ public sealed class PairingForm : Form
         button.ForeColor = Color.FromArgb(17, 35, 34);
     }
 
-    private static TextBox TextBoxFor()
+    private static TextBox ReadOnlyTextBox()
     {
-        var value = new TextBox
+        return new TextBox
         {
             ReadOnly = true,
             Multiline = true,
@@ -146,8 +146,6 @@ public sealed class PairingForm : Form
             Width = 288,
             TabStop = true
         };
-
-        return value;
     }
 
     private async Task Guard(Func<Task> action)
@@ -156,13 +154,13 @@ public sealed class PairingForm : Form
         catch (Exception failure) when (failure is not OutOfMemoryException)
         {
             status.Text = L10n.Failure(failure is Jallevan.LoginBilling.Desktop.LoginBillingException known ? known.Code : failure.Message);
-            Refresh2Layout();
+            RelayoutShown();
         }
     }
 
     private Control[] Order => [picture, qrBox, renew, makeCode, codeBox, google, apple, copyCode, copy, signOut];
 
-    private void Refresh2Layout() => Relayout(Order.Where(shown.Contains));
+    private void RelayoutShown() => Relayout(Order.Where(shown.Contains));
 
     private void OnChanged()
     {
@@ -171,12 +169,12 @@ public sealed class PairingForm : Form
         {
             // Changed may be raised off the UI thread. The form can be torn down between the
             // IsDisposed check and BeginInvoke, which then throws.
-            try { BeginInvoke(Refresh2); } catch (ObjectDisposedException) { }
+            try { BeginInvoke(ShowState); } catch (ObjectDisposedException) { }
         }
-        else Refresh2();
+        else ShowState();
     }
 
-    private void Refresh2()
+    private void ShowState()
     {
         var state = flow.State;
         // Rebuilt on every refresh. Relayout stacks only the controls marked here, in the fixed

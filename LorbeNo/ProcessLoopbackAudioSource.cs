@@ -47,8 +47,8 @@ internal sealed class ProcessLoopbackAudioSource : IDisposable
             // Process loopback has no mix format of its own; the engine converts to this one.
             var format = new WaveFormat { Tag = 1, Channels = 2, SamplesPerSecond = 48000, AverageBytesPerSecond = 192000, BlockAlign = 4, BitsPerSample = 16 };
             Check(client.Initialize(0, Loopback | SourceDefaultQuality | AutoConvertPcm, 2_000_000, 0, ref format, 0), "初期化");
-            var service = typeof(IAudioCaptureClient).GUID;
-            Check(client.GetService(ref service, out var captureClient), "取得口");
+            var captureIid = typeof(IAudioCaptureClient).GUID;
+            Check(client.GetService(ref captureIid, out var captureClient), "取得口");
             capture = (IAudioCaptureClient)captureClient;
             Check(client.Start(), "開始");
         }
@@ -61,11 +61,11 @@ internal sealed class ProcessLoopbackAudioSource : IDisposable
     }
 
     /// <summary>
-    /// Copies whole packets into frame (interleaved left/right) while they fit and returns the
+    /// Copies whole packets into samples (interleaved left/right) while they fit and returns the
     /// frames copied, 0 when none is waiting. A packet is released only as a whole, so one that
     /// does not fit stays for the next call.
     /// </summary>
-    public int ReadStereo(short[] frame)
+    public int ReadStereo(short[] samples)
     {
         var total = 0;
         while (true)
@@ -73,11 +73,11 @@ internal sealed class ProcessLoopbackAudioSource : IDisposable
             Check(capture.GetNextPacketSize(out var next), "読取");
             if (next == 0) return total;
             Check(capture.GetBuffer(out var data, out var frames, out var flags, out _, out _), "読取");
-            var fits = frames > 0 && (total + (int)frames) * 2 <= frame.Length;
+            var fits = frames > 0 && (total + (int)frames) * 2 <= samples.Length;
             if (fits)
             {
-                if ((flags & Silent) != 0) Array.Clear(frame, total * 2, (int)frames * 2);
-                else Marshal.Copy(data, frame, total * 2, (int)frames * 2);
+                if ((flags & Silent) != 0) Array.Clear(samples, total * 2, (int)frames * 2);
+                else Marshal.Copy(data, samples, total * 2, (int)frames * 2);
                 total += (int)frames;
             }
             Check(capture.ReleaseBuffer(fits ? frames : 0), "読取");

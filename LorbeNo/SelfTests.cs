@@ -20,13 +20,13 @@ internal static class SelfTests
             var monitor = new ConfirmationMonitor(reported.Add);
             monitor.Observe(null);
             Check(reported.Count == 0, "確認なしでは通知しない");
-            monitor.Observe(new WindowTarget((nint)10, 20, "確認"));
+            monitor.Observe(new WindowTarget(10, 20, "確認"));
             Check(reported.Count == 1 && reported[0].Active &&
                 Guid.TryParseExact(reported[0].EventId, "N", out _),
                 "配信状態に依存せず確認の発生を識別する");
-            monitor.Observe(new WindowTarget((nint)10, 20, "タイトルが変わった確認"));
+            monitor.Observe(new WindowTarget(10, 20, "タイトルが変わった確認"));
             Check(reported.Count == 1, "同じ確認を重複通知せず本文の変化を送らない");
-            monitor.Observe(new WindowTarget((nint)10, 21, "別の確認"));
+            monitor.Observe(new WindowTarget(10, 21, "別の確認"));
             Check(reported.Count == 3 && !reported[1].Active && reported[1].EventId == reported[0].EventId &&
                 reported[2].Active && reported[2].EventId != reported[0].EventId,
                 "窓の番号が再利用されても旧確認の終了と新確認の発生を区別する");
@@ -36,7 +36,7 @@ internal static class SelfTests
                 "確認の終了も一回だけ通知する");
 
             var failures = new List<RemoteFault?>();
-            monitor.Observe(new WindowTarget((nint)11, 22, "確認"));
+            monitor.Observe(new WindowTarget(11, 22, "確認"));
             var unchanged = reported.Count;
             monitor.Sample(() => throw new RemoteFault("DESKTOP_UNAVAILABLE", "試験用のOS取得失敗"), failures.Add);
             monitor.Sample(() => throw new RemoteFault("DESKTOP_UNAVAILABLE", "試験用のOS取得失敗"), failures.Add);
@@ -89,10 +89,10 @@ internal static class SelfTests
                 "wss://broker.example/remote-window/v1/signal", _ => { }, null, new MemoryPassStore(), store))
             {
                 // 署名ヘッダーは呼ぶたびに別のnonceを使う
-                var qr = platform.SignalHeader();
-                var acl = platform.SignalHeader();
-                Check(qr is not null && acl is not null && qr != acl &&
-                    System.Text.RegularExpressions.Regex.IsMatch(qr, @"^v1 k=\S{87} t=\d+ n=\S{22} s=\S{86}$"),
+                var first = platform.SignalHeader();
+                var second = platform.SignalHeader();
+                Check(first is not null && second is not null && first != second &&
+                    System.Text.RegularExpressions.Regex.IsMatch(first, @"^v1 k=\S{87} t=\d+ n=\S{22} s=\S{86}$"),
                     "署名ヘッダーは形式どおりで、呼ぶたびに別のnonceを持つ");
                 Check(platform.Header(HttpMethod.Post, new Uri("https://other.example/v1/x"), ReadOnlySpan<byte>.Empty) is null,
                     "別のoriginには署名しない");
@@ -384,17 +384,17 @@ internal static class SelfTests
                 return 0;
             }
             var owner = new Form { Text = "OL RemoteWindow 確認元の判定試験", Size = new Size(320, 180), ShowInTaskbar = false };
-            var frame = new Form { Text = "OL RemoteWindow 通常desktopの確認判定試験", Size = new Size(260, 140), ShowInTaskbar = false };
+            var confirmation = new Form { Text = "OL RemoteWindow 通常desktopの確認判定試験", Size = new Size(260, 140), ShowInTaskbar = false };
             using (owner)
-            using (frame)
+            using (confirmation)
             {
                 owner.Show();
-                frame.Show();
+                confirmation.Show();
                 Application.DoEvents();
                 selected = new WindowTarget(owner.Handle, Environment.ProcessId, owner.Text);
-                confirmationHandle = frame.Handle;
+                confirmationHandle = confirmation.Handle;
                 DesktopThread.Run(VerifyResolvedWindow);
-                frame.Hide();
+                confirmation.Hide();
                 DesktopThread.Run(VerifyRestoredWindow);
                 var popup = new PopupForm { Text = "", FormBorderStyle = FormBorderStyle.None, Size = new Size(300, 16), ShowInTaskbar = false };
                 using (popup)
@@ -485,13 +485,13 @@ internal static class SelfTests
         var received = new ReceivedMessage();
         using var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1,
             PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
-        using var sender = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
+        using var client = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
         var accepting = server.WaitForConnectionAsync(timeout.Token);
-        await sender.ConnectAsync(timeout.Token);
+        await client.ConnectAsync(timeout.Token);
         await accepting;
         var transmitter = new JsonConnection(server);
-        var receiver = new JsonConnection(sender);
+        var receiver = new JsonConnection(client);
         received.Count = 0;
         var read = receiver.ReadAsync(update => received.Add(update), timeout.Token);
         await transmitter.SendAsync(new { type = "確認" }, CancellationToken.None);
